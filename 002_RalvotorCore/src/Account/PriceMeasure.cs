@@ -1,0 +1,6 @@
+namespace Ralvotor.Core.Account;
+
+/// <summary>
+/// Which rate a price names.
+/// </summary>
+public enum PriceMeasure { Typical, Input, Output, CacheRead }
