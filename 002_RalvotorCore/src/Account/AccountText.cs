@@ -87,7 +87,7 @@ public static class AccountText
         // Chinese counts 万 (10K) and 亿 (100M): 12,000,000 reads 1,200 万. A count under 10K is
         // raised to 1 万, and in English one under 100K to 0.1M, so a small amount never reads as
         // zero.
-        return Localizer.Current == AppLanguage.Chinese
+        return Localizer.Current == Language.Zh
             ? rounded >= 100_000_000
                 ? Number(rounded / 100_000_000, 0, 1) + " 亿"
                 : Number(Math.Max(rounded / 10_000, 1), 0, 0) + " 万"

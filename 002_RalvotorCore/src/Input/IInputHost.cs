@@ -9,7 +9,7 @@ namespace Ralvotor.Core.Input;
 public interface IInputHost
 {
     // What is selected right now.
-    TaskItem Task { get; }
+    TaskItem? Task { get; }
     /// <summary>
     /// The model the next prompt goes to; SetModel changes it.
     /// </summary>

@@ -6,7 +6,7 @@ namespace Ralvotor.Core.Model;
 /// <summary>
 /// The account as the backend describes it — observable by the UI.
 /// </summary>
-public sealed class AccountState : ObservableObject
+public sealed partial class AccountState : ObservableObject
 {
     private string? lastReport;
 

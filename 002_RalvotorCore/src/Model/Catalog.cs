@@ -12,7 +12,7 @@ public sealed partial class ModelCatalog : ObservableObject {
 		"Anthropic", Enum.GetValues<ThinkLevel>(), "");
 
 	public ModelCatalog() {
-		Options = new SingleItemList<ModelOption>(Fallback);
+		Options = [Fallback];
 		DefaultId = Fallback.Id;
 		// Until the first take, the previous values equal the current ones.
 		PreviousOptions = Options;

@@ -10,14 +10,13 @@ public static class Kinds
     public static string Wire(this ThinkLevel value) => value.ToString().ToLowerInvariant();
 
     /// <summary>
-    /// Returns null for null, empty, unknown or numeric text. Enum.TryParse accepts "7", and
-    /// IsDefined then rejects it when no member has that value. Case is ignored, so "HIGH" and the
-    /// Wire output both parse back.
+    /// Returns null for null, empty, unknown or numeric text: only a member's name is taken. Case
+    /// is ignored, so "HIGH" and the Wire output both parse back.
     /// </summary>
     public static T? Parse<T>(string? wire) where T : struct, Enum =>
         wire is { Length: > 0 } &&
-        Enum.TryParse<T>(wire, ignoreCase: true, out var value) && Enum.IsDefined(value)
-            ? value : null;
+        Enum.GetNames<T>().Any(name => name.Equals(wire, StringComparison.OrdinalIgnoreCase))
+            ? Enum.Parse<T>(wire, ignoreCase: true) : null;
 
     /// <summary>How deep the model thinks, as shown to the user.</summary>
     public static string Label(this ThinkLevel level) => level switch

@@ -116,7 +116,7 @@ public sealed partial class Mirror : ObservableObject
             .ToDictionary(group => group.Key, group => group.First());
         // Ids with no known task are dropped, and listed tasks the snapshot leaves out are removed
         // from the list.
-        Sync(Tasks, new ListReadOnlyView<TaskItem>([.. order.Select(id => known.GetValueOrDefault(id)).OfType<TaskItem>()]));
+        Sync(Tasks, new ReadOnlyCollection<TaskItem>([.. order.Select(id => known.GetValueOrDefault(id)).OfType<TaskItem>()]));
         // Pending creations the snapshot did not list are discarded rather than carried over.
         pending.Clear();
         // A snapshot without a seq resets to 0, so the next numbered patch must be 1.
@@ -166,7 +166,7 @@ public sealed partial class Mirror : ObservableObject
                     var known = Tasks.Concat(pending.Values)
                         .GroupBy(each => each.Id)
                         .ToDictionary(group => group.Key, group => group.First());
-                    Sync(Tasks, new ListReadOnlyView<TaskItem>([.. order.Select(each => known.GetValueOrDefault(each)).OfType<TaskItem>()]));
+                    Sync(Tasks, new ReadOnlyCollection<TaskItem>([.. order.Select(each => known.GetValueOrDefault(each)).OfType<TaskItem>()]));
                     foreach (var id in order)
                     {
                         // Pending tasks not named stay pending until a later list op or snapshot.
@@ -230,20 +230,20 @@ public sealed partial class Mirror : ObservableObject
                 case "planning": task.Planning = Json.AsBool(value) ?? false; break;
                 case "planProgress": task.PlanProgress = Json.AsString(value); break;
                 case "statuses":
-                    task.Statuses = new ListReadOnlyView<StatusText>([.. Json.Items(value)
+                    task.Statuses = new ReadOnlyCollection<StatusText>([.. Json.Items(value)
                         .Where(entry => Json.Str(entry, "key") is not null && Json.Str(entry, "text") is not null)
                         .Select(entry => new StatusText(Json.Str(entry, "key")!, Json.Str(entry, "text")!))]);
                     break;
                 case "widgets":
-                    task.Widgets = new ListReadOnlyView<Widget>([.. Json.Items(value).Where(entry => Json.Str(entry, "key") is not null)
+                    task.Widgets = new ReadOnlyCollection<Widget>([.. Json.Items(value).Where(entry => Json.Str(entry, "key") is not null)
                         .Select(entry => new Widget(Json.Str(entry, "key")!, Json.Strings(entry, "lines"),
                             Json.Bool(entry, "below") ?? false))]);
                     break;
-                case "history": task.History = new ListReadOnlyView<string>([.. Json.Items(value).Select(Json.AsString).OfType<string>()]); break;
+                case "history": task.History = new ReadOnlyCollection<string>([.. Json.Items(value).Select(Json.AsString).OfType<string>()]); break;
                 case "sessionFile": task.SessionFile = Json.AsString(value); break;
                 case "sessionFolder": task.SessionFolder = Json.AsString(value); break;
                 case "cost": task.Cost = Json.AsNumber(value) ?? 0; break;
-                case "contextFiles": task.ContextFiles = new ListReadOnlyView<string>([.. Json.Items(value).Select(Json.AsString).OfType<string>()]); break;
+                case "contextFiles": task.ContextFiles = new ReadOnlyCollection<string>([.. Json.Items(value).Select(Json.AsString).OfType<string>()]); break;
                 case "isLoaded":
                     // A present field that is not a bool counts as loaded, and the event fires
                     // each time the task is reported loaded, not only on change.
@@ -287,7 +287,7 @@ public sealed partial class Mirror : ObservableObject
             // Without an order the lines are updated in place but the visible list is unchanged,
             // so new lines stay hidden until an order arrives.
             var keep = Json.Items(ids).Select(Json.AsString).OfType<string>().ToList();
-            Sync(task.Lines, new ListReadOnlyView<TranscriptLine>([.. keep.Select(id => index.GetValueOrDefault(id)).OfType<TranscriptLine>()]));
+            Sync(task.Lines, new ReadOnlyCollection<TranscriptLine>([.. keep.Select(id => index.GetValueOrDefault(id)).OfType<TranscriptLine>()]));
             var kept = keep.ToHashSet();
             // Index entries not in the order are dropped, so a later upsert with that id builds a
             // new line.
@@ -351,7 +351,7 @@ public sealed partial class Mirror : ObservableObject
     }
 
     public static IReadOnlyList<ImageAttachment> Images(JsonElement value) =>
-        new ListReadOnlyView<ImageAttachment>([.. Json.Items(value).Where(image => Json.Str(image, "file") is not null)
+        new ReadOnlyCollection<ImageAttachment>([.. Json.Items(value).Where(image => Json.Str(image, "file") is not null)
             .Select(image => new ImageAttachment(Json.Str(image, "file")!, Json.Str(image, "source")))]);
 
     private void SetValue(string key, JsonElement value)
@@ -359,7 +359,7 @@ public sealed partial class Mirror : ObservableObject
         switch (key)
         {
             case "commands":
-                Commands = new ListReadOnlyView<PiCommand>([.. Json.Items(value)
+                Commands = new ReadOnlyCollection<PiCommand>([.. Json.Items(value)
                     .Where(entry => Json.Str(entry, "name") is not null && Json.Str(entry, "source") is not null)
                     .Select(entry => new PiCommand(Json.Str(entry, "name")!, Json.Str(entry, "note") ?? "", Json.Str(entry, "source")!))]);
                 break;

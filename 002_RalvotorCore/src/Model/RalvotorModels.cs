@@ -5,7 +5,7 @@ namespace Ralvotor.Core.Model;
 
 public sealed record Widget(string Key, IReadOnlyList<string> Lines, bool Below);
 
-public sealed class TaskItem : ObservableObject
+public sealed partial class TaskItem : ObservableObject
 {
     public TaskItem(string id, string title, string folder, ModelOption model, ThinkLevel think, RunMode mode)
     {

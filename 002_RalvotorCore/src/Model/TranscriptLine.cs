@@ -8,7 +8,7 @@ namespace Ralvotor.Core.Model;
 /// <summary>A picture attached to a line: the file it was read from and where it came from, shown
 /// by the file name of its source (or of the file when there is none). Immutable: it is shown, not
 /// edited.</summary>
-public sealed record ImageAttachment(string File, string Source)
+public sealed record ImageAttachment(string File, string? Source)
 {
     /// <summary>
     /// Source wins whenever it is non-null, so an empty Source yields an empty name rather than
@@ -80,7 +80,7 @@ public sealed partial class TranscriptLine : ObservableObject
 
     /// <summary>A question put to the user: true = confirm, false = deny, null = still waiting.
     /// While null the line is open and the user answers with Yes / No / Cancel, which write it here.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor("IsAnswered", nameof(IsOpen),
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAnswered), nameof(IsOpen),
         nameof(AnswerText), nameof(ShowsYesNo), nameof(ShowsChoices), nameof(ShowsTextHint))]
     public partial bool? Answered { get; set; }
 
@@ -149,6 +149,8 @@ public sealed partial class TranscriptLine : ObservableObject
 
     /// <summary>Drawn with the running marker rather than done or failed.</summary>
     public bool IsOpen => Kind == LineKind.Ask && Answered is null;
+    /// <summary>A question that has been confirmed or declined.</summary>
+    public bool IsAnswered => Answered is not null;
 
     /// <summary>Still unanswered and the Question gives nothing to choose between or type: a bare
     /// yes or no.</summary>

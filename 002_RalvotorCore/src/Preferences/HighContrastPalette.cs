@@ -15,6 +15,7 @@ public static class HighContrastPalette
         ["GreenBrush"] = SystemColor.WindowText,
         ["PurpleBrush"] = SystemColor.WindowText,
         ["CyanBrush"] = SystemColor.WindowText,
+        ["RedBrush"] = SystemColor.WindowText,
         ["BlueBrush"] = SystemColor.HotLight,
         ["OrangeBrush"] = SystemColor.Highlight,
         ["OrangeEdgeBrush"] = SystemColor.Highlight,

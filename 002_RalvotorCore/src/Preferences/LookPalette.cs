@@ -42,6 +42,7 @@ public static class LookPalette
         new("OrangeBrush", C("#FFE0B069"), C("#A35D05")),
         new("PurpleBrush", C("#FFBA99F7"), C("#7C4DDB")),
         new("CyanBrush", C("#FF7DCFFF"), C("#09789E")),
+        new("RedBrush", C("#FFF7768E"), C("#C4314B")),
         new("FaintBrush", C("#9E858A9C"), LightDim.Faded(.72)),
         new("LineBrush", C("#17FFFFFF"), LightLine),
         new("SelectionBrush", C("#14FFFFFF"), Shade.Black(.07)),

@@ -86,7 +86,7 @@ public static class Looks
     /// <param name="look">The look whose tint this is (its defaults back the unset fields).</param>
     /// <param name="color">The colour preference as saved, or <see langword="null"/>.</param>
     /// <param name="opacity">The opacity preference as saved; <see langword="null"/> means the look's own default.</param>
-    public static WindowTint Tint(Look look, JsonNode? color, double? opacity) =>
+    public static WindowTint Tint(Look look, JsonNode? color, double? opacity = null) =>
         WindowTint.From(color, opacity, look);
 
     /// <summary>Whether a colour is a look's default background, each part within about one step in 255.</summary>

@@ -11,7 +11,7 @@ public static class PairPromptRules
     /// 单靠按键能得到的回答。</summary>
     public static PromptAnswer OnKey(PromptKey key, bool focusOnAllow) => key switch
     {
-        PromptKey.Return when !focusOnAllow => PromptAnswer.Deny,
+        PromptKey.Enter when !focusOnAllow => PromptAnswer.Deny,
         PromptKey.Escape => PromptAnswer.Deny,
         _ => PromptAnswer.None,
     };

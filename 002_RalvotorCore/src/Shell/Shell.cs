@@ -6,13 +6,13 @@ namespace Ralvotor.Core.Shell;
 public enum WindowPage { Tabs, Tour, SignIn, Starting }
 
 /// <summary>Where preparing the runtime stands.</summary>
-public enum RuntimeState { Checking, Downloading, Unpacking, Ready, Failed }
+public enum RuntimeState { Checking, Downloading, Unpacking, Ready, Failed, Fetching, RetryingWithBash }
 
 /// <summary>What pressing the close stroke does.</summary>
 public enum CloseAction { Close, Ask, Hide }
 
 /// <summary>Which surface owns the screen.</summary>
-public enum Front { Ralvotor, Started, Nobody, Other }
+public enum Front { Ralvotor, Started, Nobody, Other, Unknown }
 
 /// <summary>What happened to a task.</summary>
 public enum TaskEvent { None, Finished, Waiting }

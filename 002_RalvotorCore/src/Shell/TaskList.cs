@@ -1,4 +1,5 @@
 using Ralvotor.Core.Model;
+using System.Collections.ObjectModel;
 
 namespace Ralvotor.Core.Shell;
 
@@ -17,7 +18,7 @@ public static class TaskList
         // Newest UpdatedAt first; every other list here keeps this order, so groups and their
         // tasks also run newest first.
         sorted.AddRange(tasks.OrderByDescending(task => task.UpdatedAt));
-        return new ReadOnlyListView<TaskItem>(sorted);
+        return new ReadOnlyCollection<TaskItem>(sorted);
     }
 
     public static IReadOnlyList<TaskItem> Recent(
@@ -25,7 +26,7 @@ public static class TaskList
     {
         var recent = new List<TaskItem>();
         recent.AddRange(Latest(tasks).Take(count));
-        return new ReadOnlyListView<TaskItem>(recent);
+        return new ReadOnlyCollection<TaskItem>(recent);
     }
 
     public static IReadOnlyList<FolderGroup> ByFolder(IEnumerable<TaskItem> tasks)
@@ -49,7 +50,7 @@ public static class TaskList
         }
         var groups = new List<FolderGroup>();
         groups.AddRange(buckets.Select(group => new FolderGroup(group.Folder, group.Tasks)));
-        return new ReadOnlyListView<FolderGroup>(groups);
+        return new ReadOnlyCollection<FolderGroup>(groups);
     }
 
     public static IReadOnlyList<FolderGroup> Groups(IEnumerable<TaskItem> tasks, string query)
@@ -71,13 +72,13 @@ public static class TaskList
         {
             var ordered = new List<TaskItem>();
             ordered.AddRange(groups);
-            return new ReadOnlyListView<TaskItem>(ordered);
+            return new ReadOnlyCollection<TaskItem>(ordered);
         }
         // Without a query, a null first row stands for a heading; readers of this list must expect
         // null at index 0.
         var heading = new List<TaskItem>{ null! };
         heading.AddRange(groups);
-        return new ReadOnlyListView<TaskItem>(heading);
+        return new ReadOnlyCollection<TaskItem>(heading);
     }
 
     public static bool Matches(TaskItem task, string typed) =>

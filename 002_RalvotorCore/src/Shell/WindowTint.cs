@@ -27,7 +27,7 @@ public readonly record struct WindowTint(double Red, double Green, double Blue, 
 
     /// <summary>The window tint under a scheme's default: a set selection, clamped and taken whole; otherwise
     /// the scheme's default.</summary>
-    public static WindowTint From(JsonNode color, double? opacity, Look look = Look.Dark)
+    public static WindowTint From(JsonNode? color, double? opacity, Look look = Look.Dark)
     {
         var tint = DefaultFor(look);
         // The colour is taken whole or not at all; one bad part keeps all three of the scheme's

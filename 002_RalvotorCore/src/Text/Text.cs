@@ -19,4 +19,4 @@ public enum Emphasis
 }
 
 /// <summary>Which colour a run of text is drawn in.</summary>
-public enum Ink { Default, Fg, Dim, Faint, Blue, Green, Orange, Purple, Cyan }
+public enum Ink { Default, Fg, Dim, Faint, Blue, Green, Orange, Purple, Cyan, Red }
