@@ -28,7 +28,7 @@ public class PriceTests
         Assert.Equal(15 * 1.3, rows[0].Output, 9);
         Assert.Equal(1.3, rows[1].CacheWrite, 9);
         Assert.Equal((8.0, 1.0), (rows[2].Output, rows[2].Typical));
-        Assert.Equal(["o", "g", "s"], PriceSheet.Sorted(rows, PriceMeasure.Typical).Select(row => row.Option.Id));
+        Assert.Equal(["g", "s", "o"], PriceSheet.Sorted(rows, PriceMeasure.Typical).Select(row => row.Option.Id));
         Assert.Equal([("anthropic", "Claude"), ("google", "Gemini"), ("openai", "GPT")], PriceSheet.Families(rows));
     }
 
