@@ -223,3 +223,45 @@ public class InputModelTests
         input.Submit();
     }
 }
+
+public class FilesTests
+{
+    [Fact]
+    public void TheFileListSkipsBuildFoldersAndRanksMatches()
+    {
+        string folder = Directory.CreateTempSubdirectory("ralvotor-index-").FullName;
+        foreach (string file in new[] { "src/app/main.cs", "src/readme.md", "node_modules/x.js", "docs/main-notes.txt", "a.txt" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file))!);
+            File.WriteAllText(Path.Combine(folder, file), "");
+        }
+        List<string> paths = FileIndex.List(folder, TimeSpan.FromSeconds(3));
+        Assert.Equal(["a.txt", "docs/", "src/", "docs/main-notes.txt", "src/app/", "src/readme.md", "src/app/main.cs"], paths);
+
+        Assert.Equal(["src/app/main.cs", "docs/main-notes.txt"], FileIndex.Match(paths, "MAIN"));
+        Assert.Equal(["src/app/", "src/app/main.cs"], FileIndex.Match(paths, "app"));
+        Assert.Equal(["src/app/main.cs"], FileIndex.Match(paths, "src/app/m"));
+        Assert.Equal(["src/readme.md"], FileIndex.Match(paths, "rdm"));
+        Assert.Equal(2, FileIndex.Match(paths, "", 2).Count);
+    }
+
+    [Fact]
+    public void PicturesAreKeptUnderAHashedNameAndNamedForTheBox()
+    {
+        string source = Path.Combine(Directory.CreateTempSubdirectory("ralvotor-pictures-").FullName, "my shot.PNG");
+        File.WriteAllBytes(source, [1, 2, 3]);
+        string kept = AttachmentFiles.Keep(source)!;
+        Assert.Equal(AttachmentFiles.Folder, Path.GetDirectoryName(kept));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(kept));
+        Assert.Equal(kept, AttachmentFiles.Store([1, 2, 3], "image/png"));
+        Assert.EndsWith(".jpg", AttachmentFiles.FileName("x", "image/jpeg"));
+        Assert.Null(AttachmentFiles.Keep("notes.txt"));
+        Assert.True(AttachmentFiles.IsImage("a.HEIC"));
+
+        Assert.Equal("my shot.PNG", AttachmentFiles.Name(new ImageAttachment(kept, source)));
+        Assert.Equal("Picture", AttachmentFiles.Name(new ImageAttachment(kept, null)));
+        string folder = Path.GetDirectoryName(source)!;
+        Assert.Equal("\"my shot.PNG\"", AttachmentFiles.PathText(source, folder + Path.DirectorySeparatorChar));
+        Assert.Equal(kept, AttachmentFiles.PathText(kept, folder));
+    }
+}
