@@ -198,14 +198,14 @@ public class InputModelTests
     }
 
     [Fact]
-    public void AFileMentionIsCompletedAndQuotedWhenItHasASpace()
+    public async Task AFileMentionIsCompletedAndQuotedWhenItHasASpace()
     {
         string folder = Directory.CreateTempSubdirectory("ralvotor-files-").FullName;
         Directory.CreateDirectory(Path.Combine(folder, "src"));
         File.WriteAllText(Path.Combine(folder, "src", "my file.txt"), "x");
         var (input, host) = Composer();
         host.Folder = folder;
-        input.Files.Refresh(folder).Wait();
+        await input.Files.Refresh(folder);
 
         input.Typed("look at @my");
         Assert.Equal(MenuKind.Files, input.Menu.Kind);

@@ -117,6 +117,41 @@ public class KernelLinkTests
     }
 
     [Fact]
+    public void ExportOpenWholePlanReportAndCompactDoWhatTheySay()
+    {
+        using KernelHarness kernel = new();
+        kernel.Start();
+        File.WriteAllText(Path.Combine(kernel.Folder, "long.txt"), string.Join('\n', Enumerable.Range(1, 30)));
+        TaskItem task = kernel.Create();
+        kernel.Say(task, "read @long.txt");
+        string? opened = null;
+        kernel.Link.OpenRequested += url => opened = url;
+
+        kernel.Link.Export(task);
+        kernel.Until(() => opened is not null);
+        Assert.Contains("read @long.txt", File.ReadAllText(Path.Combine(kernel.Support, "export", "test.html")));
+
+        TranscriptLine step = task.Lines.Single(line => line.Kind == LineKind.Step);
+        Assert.True(step.IsCutShort);
+        string? whole = null;
+        kernel.Link.OpenWhole(task, step, path => whole = path);
+        kernel.Until(() => whole is not null);
+        Assert.EndsWith("30", File.ReadAllText(whole!));
+
+        kernel.Link.TogglePlan(task);
+        kernel.Until(() => task.Planning);
+        kernel.Say(task, "alpha beta gamma delta");
+        Assert.Equal("1. alpha\n2. beta\n3. gamma", task.Lines.Last(line => line.Kind == LineKind.Step).Detail);
+
+        kernel.Link.Report(task);
+        kernel.Until(() => task.Lines[^1].Text.Contains("lines, $"));
+        kernel.Link.Compact(task, "keep the plan");
+        kernel.Until(() => task.Lines.Count == 1);
+        Assert.StartsWith("Compacted", task.Lines[0].Text);
+        Assert.EndsWith("keep the plan", task.Lines[0].Text);
+    }
+
+    [Fact]
     public void ARestartMarksTheBusyTaskInterruptedAndRepeatedDeathsGiveUp()
     {
         using KernelHarness kernel = new();
