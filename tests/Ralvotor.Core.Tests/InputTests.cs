@@ -88,6 +88,9 @@ public class InputModelTests
         Assert.Single(input.Rows, row => row.Name == "/model");
         Assert.Contains(input.Rows, row => row is { Id: "pi:shout", Value: "Prompt" });
 
+        input.Escape();
+        input.OpenCommands();
+        Assert.Equal((MenuKind.Commands, "/"), (input.Menu.Kind, input.Text));
         input.Typed("/od");
         Assert.Equal("/model", input.Rows[0].Name);
         input.Typed("/na");

@@ -211,9 +211,9 @@ public class LookTests
         string program = Path.GetFullPath("ralvotor.exe");
         Assert.Equal("Ralvotor", StartupEntry.NameFor("RalvotorDesktop"));
         Assert.Equal("Ralvotor Beta2", StartupEntry.NameFor("RalvotorDesktop-Beta.2"));
-        Assert.Equal(StartupState.On, StartupEntry.Read(StartupEntry.Command(program), program, [2]));
-        Assert.Equal(StartupState.NeedsApproval, StartupEntry.Read(StartupEntry.Command(program), program, [3]));
-        Assert.Equal(StartupState.Off, StartupEntry.Read("\"other.exe\" --startup", program, null));
+        Assert.Equal(StartupState.Enabled, StartupEntry.Read(StartupEntry.Command(program), program, [2]));
+        Assert.Equal(StartupState.DisabledByUser, StartupEntry.Read(StartupEntry.Command(program), program, [3]));
+        Assert.Equal(StartupState.Disabled, StartupEntry.Read("\"other.exe\" --startup", program, null));
         Assert.True(StartupEntry.StartedAtSignIn(["x", "--STARTUP"]));
     }
 }

@@ -115,6 +115,8 @@ public class ShellTests
         Assert.Single(notices.Due([task], hidden: true));
         Assert.Equal(TaskEvent.Finished, TaskEvents.Between(TaskState.Waiting, TaskState.Idle));
         Assert.Equal(TaskEvent.Waiting, TaskEvents.Between(TaskState.Running, TaskState.Waiting));
+        Assert.Equal(TaskEvent.Started, TaskEvents.Between(TaskState.Done, TaskState.Running));
+        Assert.Equal(TaskEvent.None, TaskEvents.Between(TaskState.Waiting, TaskState.Running));
     }
 
     [Fact]

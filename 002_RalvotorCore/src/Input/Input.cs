@@ -25,4 +25,4 @@ public enum SlashCommand
 }
 
 /// <summary>What a status bar item does when pressed.</summary>
-public enum StatusAction { None, Folder, Model, Think, Mode, Plan, Session }
+public enum StatusAction { Read, ChooseFolder, ChooseModel, ChooseThink, ChooseMode, TogglePlan, ShowSession, OpenCommands }

@@ -248,6 +248,12 @@ public sealed class InputModel
         SetMenu(MenuState.Options(command));
         Done();
     }
+    /// <summary>Opens the list of commands, as typing a slash into an empty box does.</summary>
+    public void OpenCommands()
+    {
+        if (Text.Length == 0 || IsCommandWord(Text)) Replace("/");
+        Done();
+    }
     public void TogglePlan() => host.TogglePlan();
     public void ShowSession() => host.ShowSession();
     /// <summary>

@@ -9,10 +9,10 @@ public enum Appearance { Dark, Light, System }
 public enum Look { Dark, Light }
 
 /// <summary>
-/// Whether the app starts when the user logs in. NeedsApproval is a state of
-/// its own: the system holds the change for the user to confirm.
+/// Whether the app starts when the user logs in. DisabledByUser is a state of
+/// its own: the entry is there, but switched off in Windows' startup settings.
 /// </summary>
-public enum StartupState { On, Off, NeedsApproval }
+public enum StartupState { Enabled, Disabled, DisabledByUser }
 
 /// <summary>
 /// System colour slots the theme names.

@@ -45,9 +45,9 @@ public static class StartupEntry
     /// low bit set when somebody there turned the value off.</summary>
     public static StartupState Read(string? run, string program, byte[]? approved)
     {
-        if (run is null || !SameProgram(run, program)) return StartupState.Off;
+        if (run is null || !SameProgram(run, program)) return StartupState.Disabled;
         // A value that points at another program reads as off, even if an approval record exists.
-        return approved is { Length: > 0 } && (approved[0] & 1) == 1 ? StartupState.NeedsApproval : StartupState.On;
+        return approved is { Length: > 0 } && (approved[0] & 1) == 1 ? StartupState.DisabledByUser : StartupState.Enabled;
     }
 
     /// <summary>The same program, named with or without quotes and arguments.</summary>

@@ -15,7 +15,7 @@ public enum CloseAction { Close, Ask, Hide }
 public enum Front { Ralvotor, Started, Nobody, Other, Unknown }
 
 /// <summary>What happened to a task.</summary>
-public enum TaskEvent { None, Finished, Waiting }
+public enum TaskEvent { None, Finished, Waiting, Started }
 
 /// <summary>
 /// Where a task is shown relative to where the person is looking.

@@ -7,13 +7,14 @@ namespace Ralvotor.Core.Shell;
 public static class TaskEvents
 {
     /// <summary>What the move from <paramref name="before"/> to <paramref name="now"/> says a task did: a running
-    /// or waiting task going idle or done has finished; a task that starts waiting is waiting; every other move
-    /// says nothing (#332).</summary>
+    /// or waiting task going idle or done has finished; a task that starts waiting is waiting; an idle or done
+    /// task running again has started; every other move says nothing (#332).</summary>
     public static TaskEvent Between(TaskState before, TaskState now) =>
         (before, now) switch
         {
             (TaskState.Running or TaskState.Waiting, TaskState.Idle or TaskState.Done) => TaskEvent.Finished,
             (_, TaskState.Waiting) when before != TaskState.Waiting => TaskEvent.Waiting,
+            (TaskState.Idle or TaskState.Done, TaskState.Running) => TaskEvent.Started,
             _ => TaskEvent.None
         };
 
