@@ -50,9 +50,9 @@ public partial class App
     /// of the same window, or in another window.</summary>
     public TaskPlacement Placement(TaskItem task, TabState from)
     {
-        if (ReferenceEquals(from.SelectedTask, task)) return TaskPlacement.HereAlready;
+        if (ReferenceEquals(from.SelectedTask, task)) return TaskPlacement.Here;
         var found = Find(task);
-        if (found == null) return TaskPlacement.NotShown;
+        if (found == null) return TaskPlacement.Nowhere;
         // A tab whose window has closed gives a null window here, so such a task counts as in
         // another window.
         return ReferenceEquals(found.Value.Host, WindowOf(from)) ? TaskPlacement.OtherTab : TaskPlacement.OtherWindow;

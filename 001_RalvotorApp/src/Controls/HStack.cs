@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Size = Windows.Foundation.Size;
 
 namespace Ralvotor.App.Controls

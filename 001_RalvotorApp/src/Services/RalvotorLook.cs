@@ -171,7 +171,7 @@ internal static class RalvotorLook {
          surface.RequestedTheme = ThemeFor(look);
       }
 
-      WindowShell.WindowChrome.CaptionButtons(window.AppWindow.TitleBar, look);
+      Views.WindowShell.WindowChrome.CaptionButtons(window.AppWindow.TitleBar, look);
       more?.Invoke();
    }
 

@@ -57,7 +57,7 @@ namespace Ralvotor.App.Services
         /// <summary>
         /// Reads the sign-in sealed for the current user. Null when there is none, or it cannot be read.
         /// </summary>
-        public (string Email, string RefreshToken)? ReadSignIn()
+        public (string email, string refreshToken)? ReadSignIn()
         {
             // Reading happens under the same gate as saving, so it never sees a half-moved file
             // from this process.

@@ -3,6 +3,7 @@ using System.Numerics;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.Graphics.Canvas.Geometry;
+using Microsoft.UI;
 using Windows.Foundation;
 using Windows.UI;
 using ColorH = Microsoft.UI.ColorHelper;

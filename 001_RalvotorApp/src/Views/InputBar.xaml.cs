@@ -954,10 +954,13 @@ public sealed partial class InputBar : UserControl
                 host.ChooseFolder();
                 break;
             case StatusAction.OpenCommands:
-                model.Open(SlashCommand.Commands);
+                model.OpenCommands();
                 break;
             case StatusAction.ChooseModel:
                 model.Open(SlashCommand.Model);
+                break;
+            case StatusAction.ChooseThink:
+                model.Open(SlashCommand.Think);
                 break;
             case StatusAction.ChooseMode:
                 model.Open(SlashCommand.Mode);

@@ -170,7 +170,7 @@ public sealed class NewTaskPage : UserControl
         row.Invoked += () => App.Current.Show(task, state);
         // Without a window the row still opens its task but has no context menu.
         if (window is not null)
-            row.ContextFlyout = TaskMenu.ForList(task, window, state);
+            row.ContextFlyout = TaskMenu.ForList(task, window, state, true);
         return row;
     }
 

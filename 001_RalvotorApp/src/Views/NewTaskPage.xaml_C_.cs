@@ -276,7 +276,7 @@ namespace Ralvotor.App.Views {
                 var center = new System.Numerics.Vector2((float)margin + w / 2, (float)margin + h / 2);
                 cds.FillCircle(center, Math.Min(w, h) / 2 * 1.15f, BotRenderer.Fade(tint, .22));
             }
-            using var blurred = new GaussianBlurEffect { Source = cached, BlurAmount = HaloBlur, BorderMode = EffectBorderMode.Soft };
+            using var blurred = new GaussianBlurEffect { Source = cached, BlurAmount = (float)HaloBlur, BorderMode = EffectBorderMode.Soft };
             ds.DrawImage(blurred);
             return result;
         }

@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
-using static Ralvotor.Core.Loc;
+using static Ralvotor.Core.Localizer;
 
 namespace Ralvotor.App.Views.Onboarding;
 

@@ -43,7 +43,7 @@ internal sealed class TourBackdrop : UserControl
     private const double Fps = 30;
 
     private readonly Stopwatch clock = Stopwatch.StartNew();
-    private readonly DotField field = new(lifetime: 0.32, tick: 0.04);
+    private readonly DotField field = new(brightness: 0.32, horizon: 0.04);
 
     private CanvasControl? canvas;
     private CanvasBitmap? bitmap;

@@ -131,7 +131,7 @@ sealed class AboutPage : SettingsPage
         // An idle updater or an empty status shows no row at all.
         if (flow.Phase == UpdatePhase.Idle || flow.Status.Length == 0) return null;
         var text = Form.Dim(flow.Status);
-        text.Foreground = Ui.Brush(flow.Phase == UpdatePhase.NeedsRestart ? "OrangeBrush" : "DimBrush");
+        text.Foreground = Ui.Brush(flow.Phase == UpdatePhase.Ready ? "OrangeBrush" : "DimBrush");
         AutomationProperties.SetAutomationId(text, "UpdateStatus");
         statusText = text;
         // Only the downloading phase carries a progress bar; other phases show the text alone.

@@ -125,7 +125,7 @@ sealed class AccountPage : SettingsPage
         {
             var low = Form.Dim(problem);
             AutomationProperties.SetAutomationId(low, "AccountProblem");
-            rows.Add(Form.Row(low));
+            rows.Add(Form.Row(low, null, true));
         }
 
         into.Children.Add(Form.Section(null, rows));

@@ -18,19 +18,21 @@ namespace Ralvotor.App.Views.Preferences;
 internal static class Form
 {
     /// <summary>
-    /// Builds a text block in the given theme brush. The offset is passed to TextSize, so callers
-    /// shift size relative to the user's text size rather than fixing a point size.
+    /// Builds a text block in the given theme brush. The size is an offset passed to TextSize, so
+    /// callers shift size relative to the user's text size rather than fixing a point size. A text
+    /// that shrinks stays on one line and ends in an ellipsis where it does not fit.
     /// </summary>
-    public static TextBlock Text(string text, double offset = 0, string brush = "FgBrush", bool wrap = true)
+    public static TextBlock Text(string text, double size = 0, string color = "FgBrush", bool wrap = true, bool shrink = false)
     {
         var block = new TextBlock
         {
             Text = text,
-            Foreground = Ui.Brush(brush),
-            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+            Foreground = Ui.Brush(color),
+            TextWrapping = wrap && !shrink ? TextWrapping.Wrap : TextWrapping.NoWrap,
+            TextTrimming = shrink ? TextTrimming.CharacterEllipsis : TextTrimming.None,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        TextSize.SetOffset(block, offset);
+        TextSize.SetOffset(block, size);
         return block;
     }
 
@@ -39,13 +41,13 @@ internal static class Form
     /// </summary>
     public static TextBlock Dim(string text, double offset = -1) => Text(text, offset, "DimBrush", true);
 
-    public static Button Button(string text, Action click, string? id = null, bool enabled = true, string? name = null)
+    public static Button Button(string text, Action click, string? id = null, bool enabled = true, string? announce = null)
     {
         var button = new Button { Content = text, IsEnabled = enabled, VerticalAlignment = VerticalAlignment.Center };
         TextSize.SetOffset(button, 0);
         button.Click += (_, _) => click();
         if (id is not null) Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(button, id);
-        if (name is not null) Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(button, name);
+        if (announce is not null) Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(button, announce);
         return button;
     }
 

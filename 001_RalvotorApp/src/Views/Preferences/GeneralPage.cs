@@ -420,8 +420,8 @@ internal sealed class GeneralPage : SettingsPage
         // the catalog's default-changed event rebuilds it.
         var levels = model.Think;
         yield return Form.Row(Loc.L("思考强度", "Thinking"), Form.Choice([.. levels.Select(level => Kinds.Label(level))], Math.Max(0, levels.ToList().IndexOf(think)), index => NewTaskDefaults.PickThink(levels[index], catalog), "DefaultThink"));
-        RunMode[] modes = [RunMode.Plan, RunMode.Execute];
-        // The mode is expected to be Plan or Execute; any other value gives index -1.
+        RunMode[] modes = [RunMode.Auto, RunMode.Manual];
+        // The mode is expected to be Auto or Manual; any other value gives index -1.
         yield return Form.Row(Loc.L("模式", "Mode"), Form.Choice([.. modes.Select(each => Kinds.Label(each))], Array.IndexOf(modes, mode), index => NewTaskDefaults.PickMode(modes[index]), "DefaultMode"));
     }
 

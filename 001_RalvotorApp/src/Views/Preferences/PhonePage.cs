@@ -18,7 +18,7 @@ using Microsoft.UI.Xaml.Shapes;
 
 using System.ComponentModel;
 
-using static Ralvotor.Core.Loc;
+using static Ralvotor.Core.Localizer;
 
 namespace Ralvotor.App.Views.Preferences;
 
@@ -155,7 +155,7 @@ internal sealed class PhonePage : SettingsPage
         string brush = status?.IsOn != true ? "DimBrush" : (status.Connection) switch
         {
             RemoteConnection.Online => "GreenBrush",
-            RemoteConnection.BetweenTriesRetrying => "OrangeBrush",
+            RemoteConnection.Offline => "OrangeBrush",
             _ => "BlueBrush",
         };
         var dot = new Ellipse { Width = 7, Height = 7, Fill = Ui.Brush(brush), VerticalAlignment = VerticalAlignment.Center };

@@ -92,8 +92,8 @@ internal sealed class PricesPage : SettingsPage
         body.Children.Add(picker);
         body.Children.Add(new PriceBars(rows, measure));
         into.Children.Add(Form.Section(Loc.L("每百万 token 多少钱", "What a million tokens cost"),
-            body, PriceSheet.Note(measure), "PriceCompare"));
-        into.Children.Add(Form.Section(Loc.L("全部价格", "Every price"), Table(rows),
+            [body], PriceSheet.Note(measure), "PriceCompare"));
+        into.Children.Add(Form.Section(Loc.L("全部价格", "Every price"), [Table(rows)],
             PriceSheet.Footnote(rows, App.UsesGateway), "PriceTable"));
     }
 
@@ -147,7 +147,7 @@ internal sealed class PricesPage : SettingsPage
 
         // 网格补格：列序即栏序（模型 输入 输出 命中 写入），行随展示的模型数走——没有
         // 写死的行下标。
-        void Place(UIElement element, int row, int column)
+        void Place(FrameworkElement element, int row, int column)
         {
             // RowDefinitions 随用随加：插进去前得先把那一行定下来。
             while (table.RowDefinitions.Count <= row) table.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

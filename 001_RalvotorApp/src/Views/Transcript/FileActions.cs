@@ -26,7 +26,7 @@ internal static class FileActions
 
     /// <summary>The hint a file link's tooltip carries — which action a click will take.</summary>
     public static string Hint(string? url, string? hint)
-        => url is { Length: > 0 } link && Shell.WouldRun(link) && Shell.PlanFor(link).Way == OpenWay.FileManager
+        => url is { Length: > 0 } link && Shell.WouldRun(link) && Shell.PlanFor(link).Way == OpenWay.ShowInFolder
             ? Loc.L("在文件资源管理器中显示", "Show in File Explorer")
             : hint ?? "";
 }

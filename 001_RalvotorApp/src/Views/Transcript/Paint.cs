@@ -22,7 +22,7 @@ static class Paint {
     /// as inherited.
     /// </summary>
     public static Brush? Brush(Ink ink) => ink switch {
-        Ink.Normal => Ui.Brush("FgBrush"),
+        Ink.Fg => Ui.Brush("FgBrush"),
         Ink.Dim => Ui.Brush("DimBrush"),
         Ink.Faint => Ui.Brush("FaintBrush"),
         Ink.Blue => Ui.Brush("BlueBrush"),
@@ -30,6 +30,7 @@ static class Paint {
         Ink.Orange => Ui.Brush("OrangeBrush"),
         Ink.Purple => Ui.Brush("PurpleBrush"),
         Ink.Cyan => Ui.Brush("CyanBrush"),
+        Ink.Red => Ui.Brush("RedBrush"),
         _ => null,
     };
 
@@ -133,7 +134,7 @@ static class Paint {
     static Run Styled(Run run, StyledSpan span)
     {
         if (Paint.Brush(span.Ink) is { } brush) run.Foreground = brush;
-        if (span.Emphasis.HasFlag(Emphasis.Heading)) run.FontWeight = FontWeights.Bold;
+        if (span.Emphasis.HasFlag(Emphasis.Semibold)) run.FontWeight = FontWeights.Bold;
         // Bold and heading do not compose (a heading is already bold), so whichever is heavier wins.
         else if (span.Emphasis.HasFlag(Emphasis.Bold)) run.FontWeight = FontWeights.SemiBold;
         if (span.Emphasis.HasFlag(Emphasis.Italic)) run.FontStyle = Windows.UI.Text.FontStyle.Italic;

@@ -150,8 +150,8 @@ public sealed class TaskRow : UserControl
 
         dot.Fill = Task.Status switch
         {
-            TaskState.Running or TaskState.Queued => Ui.Brush("OrangeBrush"),
-            TaskState.Review => Ui.Brush("GreenBrush"),
+            TaskState.Running or TaskState.Waiting => Ui.Brush("OrangeBrush"),
+            TaskState.Done => Ui.Brush("GreenBrush"),
             _ => Ui.Brush("DimBrush")
         };
         dot.Opacity = Task.Status == TaskState.Idle ? 0.5 : 1;

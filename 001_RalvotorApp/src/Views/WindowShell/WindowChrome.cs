@@ -58,10 +58,9 @@ internal static class WindowChrome
         bar.ButtonInactiveForegroundColor = RalvotorLook.ColorOf("TitleButtonForeground", look);
         bar.ButtonHoverBackgroundColor = RalvotorLook.ColorOf("TitleButtonHoverBrush", look);
         bar.ButtonPressedBackgroundColor = RalvotorLook.ColorOf("TitleButtonPressedBrush", look);
-        // Null falls back to the system's hover and pressed foregrounds; only the Acrylic look
-        // pins them to the palette colour.
-        bar.ButtonHoverForegroundColor = look == Look.Acrylic ? foreground : null;
-        bar.ButtonPressedForegroundColor = look == Look.Acrylic ? foreground : null;
+        // Null falls back to the system's hover and pressed foregrounds.
+        bar.ButtonHoverForegroundColor = null;
+        bar.ButtonPressedForegroundColor = null;
     }
 
     /// <summary>
