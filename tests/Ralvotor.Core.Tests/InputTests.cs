@@ -227,6 +227,30 @@ public class InputModelTests
     }
 }
 
+public class StatusLineTests
+{
+    [Fact]
+    public void TheStatusLineNamesTheSetupAndWhatTheTaskReports()
+    {
+        RecordingHost host = new() { PlanFirst = true };
+        host.Task!.ContextPercent = 12.4;
+        host.Task.PlanProgress = "plan: 1/3";
+        host.Task.Statuses = [new StatusText("git", "main ✓")];
+        host.Task.Widgets = [new Widget("todo", ["1. read", "2. write"], false), new Widget("tip", ["below"], true)];
+
+        IReadOnlyList<StatusSegment> segments = StatusLine.Segments(host, null);
+        Assert.Equal(["Small", "Thinking Medium", "Auto", "/work", "plan: 1/3", "Context 12%", "main ✓", "/ commands"], segments.Select(segment => segment.Text));
+        Assert.Equal([StatusAction.ChooseModel, StatusAction.ChooseThink, StatusAction.ChooseMode, StatusAction.ChooseFolder,
+            StatusAction.TogglePlan, StatusAction.ShowSession, StatusAction.Read, StatusAction.OpenCommands], segments.Select(segment => segment.Action));
+        Assert.Equal("Status-git", segments[6].Id);
+        Assert.Equal(["1. read", "2. write"], StatusLine.WidgetLines(host.Task, below: false));
+        Assert.Empty(StatusLine.WidgetLines(null, below: true));
+
+        StatusSegment problem = Assert.Single(StatusLine.Segments(host, "not running"));
+        Assert.Equal(StatusAction.Read, problem.Action);
+    }
+}
+
 public class FilesTests
 {
     [Fact]

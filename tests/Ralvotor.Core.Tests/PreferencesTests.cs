@@ -35,6 +35,19 @@ public class SettingsTests
     }
 
     [Fact]
+    public void AReopenIsNeededOnlyWhenThePickDiffersFromTheControlsLanguage()
+    {
+        LanguageOverride.Picked = null;
+        Assert.False(LanguageOverride.NeedsReopen("en-US"));
+        LanguageOverride.Picked = "zh";
+        Assert.True(LanguageOverride.NeedsReopen("en-US"));
+        Assert.False(LanguageOverride.NeedsReopen("zh-CN"));
+        LanguageOverride.Picked = "system";
+        Assert.False(LanguageOverride.NeedsReopen(System.Globalization.CultureInfo.InstalledUICulture.TwoLetterISOLanguageName + "-XX"));
+        LanguageOverride.Picked = null;
+    }
+
+    [Fact]
     public void TheLanguageIsChosenAndAnnouncedOnlyWhenItChanges()
     {
         int changes = 0;
