@@ -53,6 +53,30 @@ internal sealed class TourGuide {
     public BotFace Face { get; }
 
 
+    /* The face's size at rest, before it takes the target's. */
+    private const double Size = 44;
+
+
+    /// <summary>
+    /// Flies the face toward a target (in the layer's coordinates) and puts it where its springs
+    /// are at <paramref name="now"/>: a drop onto the first target, then flights between them.
+    /// </summary>
+    public void Follow(double now, Rect spot) {
+        if (place is not { } known || Differs(known, spot)) Move(now, spot);
+        double side = Math.Max(Math.Min(width.ValueAt(now), height.ValueAt(now)), 1);
+        Face.Width = Face.Height = Size;
+        Canvas.SetLeft(Face, midX.ValueAt(now) - Size / 2);
+        Canvas.SetTop(Face, midY.ValueAt(now) - Size / 2);
+        landing.ScaleX = landing.ScaleY = side / Size;
+        /* The drop: from above, fading in, over its spring. */
+        double dropped = droppedAt is { } at ? Drop.Progress(now - at) : 1;
+        landing.TranslateY = -40 * (1 - dropped);
+        Face.Opacity = Math.Clamp(dropped, 0, 1);
+        /* Travel tilts the face the way it goes, until the heading runs out. */
+        landing.Rotation = heading is { } towards && now < headingUntil ? towards.X * 12 : 0;
+    }
+
+
     /// <summary>
     /// A quarter-pixel tolerance keeps layout rounding jitter from counting as a new target.
     /// </summary>
