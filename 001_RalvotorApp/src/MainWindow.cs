@@ -456,7 +456,7 @@ public sealed class MainWindow : Window
         }
         const VirtualKeyModifiers ctrl = VirtualKeyModifiers.Control, shift = VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift;
         On(VirtualKey.T, ctrl, () => AddTab(null));
-        On(VirtualKey.N, ctrl, () => App.Current.OpenWindow(null, this));
+        On(VirtualKey.N, ctrl, () => App.Current.OpenWindow((TaskItem?)null, this));
         On(VirtualKey.W, ctrl, () => { if (Selected() is { } tab) CloseTab(tab); });
         On(VirtualKey.T, shift, () => App.Current.ReopenClosedTab(this));
         On(VirtualKey.K, ctrl, () => { if (Selected() is { } tab) ShowHistory(tab); });

@@ -216,7 +216,6 @@ namespace Ralvotor.App.Views
 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.0")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        [global::WinRT.WinRTExposedType(typeof(global::WinRT.RalvotorVtableClasses.Ralvotor_App_Views_TranscriptView_TranscriptView_obj43_BindingsWinRTTypeDetails))]
         private class TranscriptView_obj87_Bindings :
             global::Microsoft.UI.Xaml.IDataTemplateExtension,
             global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent,

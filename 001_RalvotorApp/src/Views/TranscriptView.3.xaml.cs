@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Ralvotor.App.Controls;
 using Ralvotor.App.Support;
+using Ralvotor.App.Views.Transcript;
 using Ralvotor.Core.Model;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -34,8 +35,9 @@ public sealed partial class TranscriptView : UserControl
         /// The runs are added in order, so the tone mark comes before the text in the same block.
         /// That block takes the tone's colour as a whole.
         /// </summary>
-        public ProseLineLayout()
+        public ProseLineLayout(RoutedEventHandler account)
         {
+            _linkButton.Click += account;
             _prose.Inlines.Add(_toneMark);
             _prose.Inlines.Add(_text);
             _linkButton.Content = _accountLink;
@@ -210,11 +212,13 @@ public sealed partial class TranscriptView : UserControl
             {
                 ((INotifyPropertyChanged)_line).PropertyChanged -= OnLinePropertyChanged;
             }
-            // Only the hint is refreshed on attach. It is the only part of this layout that
-            // follows the line.
+            // The tag is set even when the line is null, so it always mirrors the attached line.
+            Root.Tag = line;
             if (line is null) return;
             _line = line;
             UpdateHint(line);
+            ShowUrl(line.Url);
+            ShowText(line.Text);
             ((INotifyPropertyChanged)line).PropertyChanged += OnLinePropertyChanged;
         }
 
@@ -223,12 +227,22 @@ public sealed partial class TranscriptView : UserControl
             if (sender is not TranscriptLine line) return;
             switch (e.PropertyName)
             {
-                // All three cases rebuild the hint, because it is derived from both Url and Hint
-                // together.
+                // A null or empty property name means every property may have changed.
                 case null or "":
+                    UpdateHint(line);
+                    ShowUrl(line.Url);
+                    ShowText(line.Text);
+                    break;
+                // The hint is derived from both Url and Hint together.
                 case nameof(TranscriptLine.Url):
+                    UpdateHint(line);
+                    ShowUrl(line.Url);
+                    break;
                 case nameof(TranscriptLine.Hint):
                     UpdateHint(line);
+                    break;
+                case nameof(TranscriptLine.Text):
+                    ShowText(line.Text);
                     break;
             }
         }
@@ -244,5 +258,87 @@ public sealed partial class TranscriptView : UserControl
             AutomationProperties.SetHelpText(Root, hint ?? "");
             _hint.Text = hint ?? "";
         }
+
+        void ShowUrl(string? url) => ToolTipService.SetToolTip(Root, url);
+
+        /// <summary>
+        /// The accessible name and the visible label are kept equal, so a screen reader announces
+        /// the same text the user sees.
+        /// </summary>
+        void ShowText(string text)
+        {
+            AutomationProperties.SetName(Root, text);
+            _title.Text = text;
+        }
+    }
+
+    /// <summary>Detail line template: collapsible detail block with preview, full detail and
+    /// "show more" link, the step dot, image links, the expand link and the header runs.
+    /// Values follow the line's property changes.</summary>
+    internal static StackPanel BuildDetailLineTemplate(TranscriptLine line, RoutedEventHandler toggle, RoutedEventHandler openWhole)
+    {
+        var root = new StackPanel();
+        var detailBorder = new Border();
+        var detailStack = new StackPanel();
+        var previewText = new TextBlock();
+        var detailText = new TextBlock();
+        var showMoreButton = new LinkButton { Tag = line };
+        var stepDot = new StepDot();
+        var imageLinks = new ImageLinks();
+        var expandButton = new LinkButton { Tag = line };
+        var header = new TextBlock();
+        var arrowRun = new Run();
+        var textRun = new Run();
+        var leadRun = new Run();
+
+        detailStack.Children.Add(previewText);
+        detailStack.Children.Add(detailText);
+        detailStack.Children.Add(showMoreButton);
+        detailBorder.Child = detailStack;
+        detailBorder.Padding = new Thickness(22, 2, 0, 0);
+        Tr.Set(showMoreButton, "查看全部", "Show all");
+
+        header.Inlines.Add(arrowRun);
+        header.Inlines.Add(textRun);
+        header.Inlines.Add(leadRun);
+        expandButton.Content = header;
+        expandButton.Click += toggle;
+        showMoreButton.Click += openWhole;
+
+        root.Children.Add(new HStack { Children = { stepDot, expandButton } });
+        root.Children.Add(imageLinks);
+        root.Children.Add(detailBorder);
+
+        void Apply()
+        {
+            var detailVisibility = Ui.Show(line.HasDetail);
+            detailBorder.Visibility = detailVisibility;
+            expandButton.IsEnabled = line.HasDetail;
+
+            Painted.SetCode(previewText, line.DetailPreview);
+            previewText.Visibility = Ui.Hide(line.IsExpanded);
+
+            Painted.SetCode(detailText, line.Detail);
+            Painted.SetDiff(detailText, line.IsDiff);
+            detailText.Visibility = Ui.Show(line.IsExpanded);
+
+            // The show-more link appears only when the line is both expanded and cut short.
+            showMoreButton.Visibility = Ui.ShowBoth(line.IsExpanded, line.IsCutShort);
+
+            stepDot.Failed = line.Failed;
+            stepDot.IsRunning = line.IsRunning;
+
+            imageLinks.Images = line.Images;
+            imageLinks.Visibility = Ui.Show(line.HasImages);
+
+            arrowRun.Text = Ui.Arrow(line.IsExpanded);
+            textRun.Text = line.Text ?? string.Empty;
+            leadRun.Text = Ui.Lead(line.ShowsHint, line.Hint) ?? string.Empty;
+        }
+
+        Apply();
+        line.PropertyChanged += (_, _) => Apply();
+
+        return root;
     }
 }

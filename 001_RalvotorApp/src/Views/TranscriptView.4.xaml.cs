@@ -1,6 +1,7 @@
 using Ralvotor.App.Controls;
 using Ralvotor.App.Support;
 using Ralvotor.App.Views.Transcript;
+using Ralvotor.Core;
 using Ralvotor.Core.Model;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -12,83 +13,6 @@ namespace Ralvotor.App.Views;
 
 public sealed partial class TranscriptView
 {
-    /// <summary>
-    /// Link to a file mentioned in a transcript line.
-    /// </summary>
-    sealed class FileLinkTemplate
-    {
-        public readonly LinkButton Root = new();
-        readonly TextBlock label = new();
-        TranscriptLine? line;
-
-        public FileLinkTemplate()
-        {
-            Root.Content = label;
-            // Templates are reused for other items, so the element's data context changes over its
-            // lifetime; a null context is ignored, which leaves the last line still bound and
-            // subscribed.
-            Root.DataContextChanged += (s, e) =>
-            {
-                if (e.NewValue != null)
-                    SetLine(e.NewValue as TranscriptLine);
-            };
-        }
-
-        /// <summary>
-        /// The handler is moved from the old line to the new one before anything is shown, so a
-        /// recycled template never reacts to changes of a line it no longer displays.
-        /// </summary>
-        void SetLine(TranscriptLine? value)
-        {
-            if (line is INotifyPropertyChanged old)
-                old.PropertyChanged -= OnPropertyChanged;
-            line = value;
-            if (line is INotifyPropertyChanged now)
-                now.PropertyChanged += OnPropertyChanged;
-
-            // The tag is set even when the value is null or not a TranscriptLine, so it always
-            // mirrors the bound line.
-            Root.Tag = line;
-            if (line == null) return;
-            ShowUrl(line.Url);
-            ShowText(line.Text);
-        }
-
-        void ShowUrl(string url) => ToolTipService.SetToolTip(Root, url);
-
-        /// <summary>
-        /// The accessible name and the visible label are kept equal, so a screen reader announces
-        /// the same text the user sees.
-        /// </summary>
-        void ShowText(string text)
-        {
-            AutomationProperties.SetName(Root, text);
-            label.Text = text;
-        }
-
-        void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
-        {
-            // The sender is used instead of the stored field, so each update shows the values of
-            // the line that raised the event.
-            if (sender is not TranscriptLine changed) return;
-            switch (e.PropertyName)
-            {
-                // A null or empty property name means every property may have changed, so both the
-                // tooltip and the text are refreshed.
-                case null or "":
-                    ShowUrl(changed.Url);
-                    ShowText(changed.Text);
-                    break;
-                case nameof(TranscriptLine.Url):
-                    ShowUrl(changed.Url);
-                    break;
-                case nameof(TranscriptLine.Text):
-                    ShowText(changed.Text);
-                    break;
-            }
-        }
-    }
-
     /// <summary>
     /// One of the options offered under a question.
     /// </summary>
@@ -103,14 +27,17 @@ public sealed partial class TranscriptView
         readonly TextBlock note = new();
         QuestionChoice? choice;
 
-        public ChoiceTemplate()
+        public ChoiceTemplate(Microsoft.UI.Xaml.RoutedEventHandler click)
         {
             Root.Children.Add(skipMark);
             Root.Children.Add(link);
             Root.Children.Add(sample);
-            Root.Children.Add(marker);
-            Root.Children.Add(label);
-            Root.Children.Add(note);
+            // The marker, the label and the note are what the link shows, so clicking any of them chooses.
+            link.Content = new StackPanel { Children = { new HStack { Children = { marker, label } }, note } };
+            link.Click += click;
+            marker.Text = "❯";
+            skipMark.Height = 1;
+            skipMark.Fill = Ui.Brush("LineBrush");
             // A null context is ignored, so the previous choice stays shown and subscribed until a
             // new one arrives.
             Root.DataContextChanged += (s, e) =>
@@ -171,6 +98,7 @@ public sealed partial class TranscriptView
     /// </summary>
     sealed class QuestionTemplate
     {
+        public readonly Border Root = new();
         public readonly TextBlock Heading = new();
         public readonly StackPanel Body = new();
         public readonly TextBlock BodyText = new();
@@ -187,5 +115,33 @@ public sealed partial class TranscriptView
         public readonly LinkButton SecondLink = new();
         public readonly Run Detail = new();
         public readonly TextBlock DetailText = new();
+
+        /// <summary>
+        /// The question's text and hint, its detail, then what answers it: the choices, yes and
+        /// no, or a typed answer, and the answer once given.
+        /// </summary>
+        public QuestionTemplate()
+        {
+            FirstLink.Content = new TextBlock { Inlines = { Detail, new Run { Text = Loc.L("详情", "Details") } } };
+            Tr.Set(SecondLink, "查看全部", "Show all");
+            Body.Children.Add(FirstLink);
+            Body.Children.Add(Footer);
+            Body.Children.Add(SecondLink);
+            HintPanel.Children.Add(Choices);
+            HintPanel.Children.Add(SecondHint);
+            Tr.Set(FirstAnswer, "好", "Yes");
+            Tr.Set(SecondAnswer, "不要", "No");
+            Answers.Children.Add(FirstAnswer);
+            Answers.Children.Add(SecondAnswer);
+            Answers.Children.Add(ThirdHint);
+            FirstHint.Kind = QuestionHintKind.Typing;
+            SecondHint.Kind = QuestionHintKind.Choices;
+            ThirdHint.Kind = QuestionHintKind.Confirm;
+            BodyText.Foreground = Ui.Brush("DimBrush");
+            Root.Padding = new Microsoft.UI.Xaml.Thickness(12, 10, 12, 10);
+            Root.CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8);
+            Root.Background = Ui.Brush("SettingsCardBrush");
+            Root.Child = new StackPanel { Spacing = 6, Children = { DetailText, Heading, Body, HintPanel, Answers, FirstHint, BodyText } };
+        }
     }
 }

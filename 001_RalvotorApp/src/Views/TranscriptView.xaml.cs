@@ -34,6 +34,8 @@ public sealed partial class TranscriptView : UserControl
         this.task = task;
         InitializeComponent();
         Banner.State = state;
+        Tr.Set(LoadingNote, "正在读取对话…", "Loading the conversation…");
+        Lines.ItemTemplate = Templates();
         Lines.ItemsSource = task.Lines;
         task.PropertyChanged += TaskChanged;
         state.Sent += Follow;

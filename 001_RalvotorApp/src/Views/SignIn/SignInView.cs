@@ -14,6 +14,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.System;
 using Windows.UI.Text;
 using Windows.Foundation;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace Ralvotor.App.Views.SignIn;
