@@ -117,6 +117,8 @@ sealed class AboutPage : SettingsPage
                 Link(Loc.L("打开", "Open"), Privacy, "AboutPrivacy")),
             Form.Row(Loc.L("用户条款", "Terms of use"),
                 Link(Loc.L("打开", "Open"), Terms, "AboutTerms")),
+            Form.Row(Loc.L("新手导览", "The tour"),
+                Form.Button(Loc.L("再看一遍", "Show it again"), App.Current.ReplayTour, "ReplayTour")),
             Form.Row(Loc.L("第三方许可", "Third-party notices"),
                 Form.Button(Loc.L("查看", "View"), OpenNotices,
                     "AboutNotices")))));
