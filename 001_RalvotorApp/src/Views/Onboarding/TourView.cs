@@ -78,7 +78,6 @@ internal sealed class TourView : UserControl
         AutomationProperties.SetAutomationId(root, "Tour");
         Content = root;
 
-        Loc.Changed += Show;
         Loaded += (_, _) => Start();
         Unloaded += (_, _) => Stop();
         Show();
@@ -87,9 +86,9 @@ internal sealed class TourView : UserControl
     /// <summary>Lets go of the frame clock and the language.</summary>
     public void Stop()
     {
-        Loc.Changed -= Show;
         if (!ticking) return;
         ticking = false;
+        Loc.Changed -= Show;
         CompositionTarget.Rendering -= Tick;
     }
 
@@ -97,6 +96,7 @@ internal sealed class TourView : UserControl
     {
         if (ticking) return;
         ticking = true;
+        Loc.Changed += Show;
         CompositionTarget.Rendering += Tick;
     }
 
@@ -125,7 +125,7 @@ internal sealed class TourView : UserControl
         backdrop.SetAccent(TourDecor.Theme(TourPages.Accent(page)));
         bar.Show(progress.Step);
         back.IsEnabled = progress.Step > 0;
-        Tr.Set(next, progress.IsLast ? "开始使用" : "下一步", progress.IsLast ? "Start" : "Next");
+        next.Content = progress.IsLast ? Loc.L("开始使用", "Start") : Loc.L("下一步", "Next");
         stage.Tick(0);
     }
 
