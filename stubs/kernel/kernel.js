@@ -77,7 +77,7 @@ function save() {
   if (!home) return;
   const headers = {};
   for (const [id, task] of Object.entries(state.tasks)) {
-    const { lines, ...rest } = task;
+    const { lines, asking, queue, ...rest } = task;   // a waiting question and the queue live only as long as the process
     headers[id] = rest;
     if (loaded.has(id)) writeAtomically(sessionFile(id), JSON.stringify(lines));
   }
@@ -102,6 +102,8 @@ function load() {
 function ensureLines(task) {
   if (loaded.has(task.id)) return;
   try { task.lines = JSON.parse(fs.readFileSync(sessionFile(task.id), 'utf8')); } catch { task.lines = task.lines || []; }
+  // Nothing waits on a question asked by an earlier process.
+  for (const line of task.lines) if (line.kind === 'ask' && line.answered === null) line.answered = false;
   loaded.add(task.id);
 }
 

@@ -159,10 +159,15 @@ public class KernelLinkTests
         TaskItem task = kernel.Create();
         kernel.Say(task, "some words");
 
-        kernel.Link.Send(task, "debug: crash");
+        kernel.Link.Send(task, "choose: one | two");
+        kernel.Until(() => task.Status == TaskState.Waiting);
+        System.Diagnostics.Process.GetProcessById(kernel.Link.Process.ProcessId!.Value).Kill();
         kernel.Until(() => task.Lines.Any(line => line.Text.Contains("interrupted")));
         Assert.Equal(TaskState.Idle, task.Status);
         Assert.Contains("some", task.Lines[1].Text);
+        Assert.Null(task.OpenQuestion);
+        kernel.Link.Answer(task, true);
+        kernel.Say(task, "still answering");
 
         for (int death = 2; death <= 4; death++)
         {
