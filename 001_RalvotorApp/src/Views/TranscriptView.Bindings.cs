@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
+using Microsoft.UI.Xaml.Markup;
 using Ralvotor.App.Controls;
 using Ralvotor.App.Views.Transcript;
 using Ralvotor.Core.Model;
@@ -14,7 +15,7 @@ namespace Ralvotor.App.Views;
 /// The line templates the transcript builds in code, and what their binders need beside the
 /// halves kept in TranscriptView.5 and TranscriptPage.obj.g: their fields, their connections and
 /// the setters they write through. Each element is connected to its binder by the ids the binders
-/// know, and given its line once; the binders then follow the line.
+/// know, holds its binder, and is given its line once; the binders then follow the line.
 /// </summary>
 public sealed partial class TranscriptView
 {
@@ -41,6 +42,7 @@ public sealed partial class TranscriptView
             binder.Connect(90, text);
             binder.Connect(91, lead);
             binder.ProcessBindings(line, 0, 0, out _);
+            XamlBindingHelper.SetDataTemplateComponent(root, binder);
             return root;
         },
         Text = line =>
@@ -49,6 +51,7 @@ public sealed partial class TranscriptView
             var binder = new TranscriptView_obj85_Bindings();
             binder.Connect(85, reply);
             binder.ProcessBindings(line, 0, 0, out _);
+            XamlBindingHelper.SetDataTemplateComponent(reply, binder);
             return reply;
         },
         Step = line => BuildDetailLineTemplate(line, Toggle_Click, OpenWhole_Click),
@@ -70,6 +73,7 @@ public sealed partial class TranscriptView
             object[] detail = [question.Footer, question.FirstLink, question.SecondLink, question.Detail, question.DetailText];
             for (var index = 0; index < detail.Length; index++) binder.Connect(67 + index, detail[index]);
             binder.ProcessBindings(line, 0, 0, out _);
+            XamlBindingHelper.SetDataTemplateComponent(question.Root, binder);
             return question.Root;
         },
         File = line =>
