@@ -91,6 +91,8 @@ public sealed class MainWindow : Window
         root.Children.Add(otherPage);
         root.Children.Add(history);
         UiLanguage.Tag(root);
+        // A named panel has an automation peer, which Announce speaks through.
+        AutomationProperties.SetName(root, "Ralvotor");
         TextSize.SetOffset(root, 0);
         Shortcuts();
         Content = root;
@@ -181,10 +183,11 @@ public sealed class MainWindow : Window
         if (ItemOf(tab) is { } item) tabs.SelectedItem = item;
     }
 
-    /// <summary>Closes a tab; the last one closes the window.</summary>
+    /// <summary>Closes a tab; the last one closes the window, or hides it or asks first as its × does.</summary>
     public void CloseTab(TabState tab)
     {
         if (ItemOf(tab) is not { } item) return;
+        if (tabs.TabItems.Count == 1 && !ClosesNow()) return;
         App.Current.NoteTabClosed(tab.SelectedTask);
         tabs.TabItems.Remove(item);
         Page(item).Close();
@@ -374,37 +377,42 @@ public sealed class MainWindow : Window
         App.Current.NoteLayoutChanged();
     }
 
-    /// <summary>Closing while tasks go on hides the window, or asks first, as <see cref="App.OnClose"/> decides.</summary>
-    private async void WindowClosing(AppWindow sender, AppWindowClosingEventArgs args)
+    private void WindowClosing(AppWindow sender, AppWindowClosingEventArgs args) => args.Cancel = !closingForGood && !ClosesNow();
+
+    /// <summary>Closing while tasks go on hides the window, or asks first, as <see cref="App.OnClose"/> decides; true when it may close now.</summary>
+    private bool ClosesNow()
     {
-        if (closingForGood) return;
         switch (App.Current.OnClose(this, closesToBackground))
         {
             case CloseAction.Hide:
-                args.Cancel = true;
+                Hide();
+                return false;
+            case CloseAction.Ask:
+                AskBeforeClosing();
+                return false;
+        }
+        return true;
+    }
+
+    private async void AskBeforeClosing()
+    {
+        var (title, body, keep, stop, dismiss) = Lifetime.CloseQuestion(TaskList.Busy(App.Kernel!.Mirror.Tasks));
+        var ask = RalvotorLook.Dialog(UiLanguage.Tag(new ContentDialog
+        {
+            XamlRoot = root.XamlRoot, Title = title,
+            Content = new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap },
+            PrimaryButtonText = keep, SecondaryButtonText = stop, CloseButtonText = dismiss,
+            DefaultButton = ContentDialogButton.Primary,
+        }));
+        AutomationProperties.SetAutomationId(ask, "CloseQuestion");
+        switch (await ask.ShowAsync())
+        {
+            case ContentDialogResult.Primary:
+                closesToBackground = true;
                 Hide();
                 break;
-            case CloseAction.Ask:
-                args.Cancel = true;
-                var (title, body, keep, stop, dismiss) = Lifetime.CloseQuestion(TaskList.Busy(App.Kernel!.Mirror.Tasks));
-                var ask = RalvotorLook.Dialog(UiLanguage.Tag(new ContentDialog
-                {
-                    XamlRoot = root.XamlRoot, Title = title,
-                    Content = new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap },
-                    PrimaryButtonText = keep, SecondaryButtonText = stop, CloseButtonText = dismiss,
-                    DefaultButton = ContentDialogButton.Primary,
-                }));
-                AutomationProperties.SetAutomationId(ask, "CloseQuestion");
-                switch (await ask.ShowAsync())
-                {
-                    case ContentDialogResult.Primary:
-                        closesToBackground = true;
-                        Hide();
-                        break;
-                    case ContentDialogResult.Secondary:
-                        await App.Current.StopAllAndQuit();
-                        break;
-                }
+            case ContentDialogResult.Secondary:
+                await App.Current.StopAllAndQuit();
                 break;
         }
     }

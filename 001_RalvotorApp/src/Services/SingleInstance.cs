@@ -22,6 +22,8 @@ internal static class SingleInstance
         knock = new EventWaitHandle(false, EventResetMode.AutoReset, key + "-show");
         if (!first)
         {
+            // The start the user just made may take the front; the running one is handed that right.
+            ShellNative.AllowSetForegroundWindow(-1);
             knock.Set();
             return true;
         }
