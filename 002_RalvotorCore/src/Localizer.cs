@@ -45,6 +45,7 @@ public static class Localizer
     {
         "zh" => true,
         "en" => false,
-        _ => CultureInfo.CurrentUICulture.Name.StartsWith("zh", StringComparison.OrdinalIgnoreCase),
+        // Windows' own language: the controls' culture may have been set to the saved pick at launch.
+        _ => CultureInfo.InstalledUICulture.Name.StartsWith("zh", StringComparison.OrdinalIgnoreCase),
     };
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Ralvotor.Core.Model;
 using Ralvotor.Core.Preferences;
@@ -65,6 +66,26 @@ public class SettingsTests
         {
             Localizer.Use("en");
             Localizer.Changed -= Count;
+        }
+    }
+
+    [Fact]
+    public void MatchSystemMeansWindowsLanguageNotTheCultureSetAtLaunch()
+    {
+        var launched = CultureInfo.CurrentUICulture;
+        bool systemChinese = CultureInfo.InstalledUICulture.Name.StartsWith("zh", StringComparison.OrdinalIgnoreCase);
+        // Started in the other language: the launch set the controls' culture to that pick.
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(systemChinese ? "en-US" : "zh-CN");
+        try
+        {
+            Localizer.Use(systemChinese ? "en" : "zh");
+            Localizer.Use("system");
+            Assert.Equal(systemChinese ? "zh" : "en", Localizer.Code);
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = launched;
+            Localizer.Use("en");
         }
     }
 

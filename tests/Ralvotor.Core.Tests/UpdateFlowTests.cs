@@ -64,6 +64,19 @@ public class UpdateFlowTests
     }
 
     [Fact]
+    public async Task TheNextCheckIsDueAnHourAfterTheLastOneBegan()
+    {
+        DateTimeOffset now = DateTimeOffset.UnixEpoch;
+        UpdateFlow flow = new(new ScriptedSource(), OffReason.None, action => action()) { Clock = () => now };
+        // The check takes five minutes.
+        flow.Changed += () => { if (flow.Phase == UpdatePhase.Checking) now += TimeSpan.FromMinutes(5); };
+        await flow.CheckAsync();
+        Assert.False(flow.IsDue);
+        now = DateTimeOffset.UnixEpoch.AddHours(1);
+        Assert.True(flow.IsDue);
+    }
+
+    [Fact]
     public async Task WithoutASourceItIsOffAndSaysWhy()
     {
         UpdateFlow flow = new(null, OffReason.Debug, action => action());

@@ -32,7 +32,7 @@ internal static class Relaunch
         string? culture = chosen switch { "zh" => "zh-CN", "en" => "en-US", _ => null };
         if (culture is null) return;
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(culture);
-        try { Windows.Globalization.ApplicationLanguages.PrimaryLanguageOverride = culture; }
+        try { Microsoft.Windows.Globalization.ApplicationLanguages.PrimaryLanguageOverride = culture; }
         catch (Exception error) when (error is System.Runtime.InteropServices.COMException or InvalidOperationException or UnauthorizedAccessException)
         {
             Log.Write($"language: the controls keep Windows' language ({error.Message})");

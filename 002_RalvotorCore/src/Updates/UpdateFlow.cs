@@ -7,7 +7,7 @@ namespace Ralvotor.Core.Updates;
 /// </summary>
 public sealed class UpdateFlow
 {
-    /// <summary>How long after a finished check the next scheduled one is due.</summary>
+    /// <summary>How long after a check began the next scheduled one is due, so the hourly tick finds it due.</summary>
     private static readonly TimeSpan Every = TimeSpan.FromHours(1);
 
     private readonly IUpdateSource? source;
@@ -41,8 +41,11 @@ public sealed class UpdateFlow
 
     public bool CanRestart => Phase == UpdatePhase.Ready;
 
-    /// <summary>Whether a scheduled check should run: one can, and none finished within the hour.</summary>
-    public bool IsDue => CanCheck && (checkedAt is not { } at || DateTimeOffset.UtcNow - at >= Every);
+    /// <summary>What time it is -- replaceable so the hour can be driven without real waiting.</summary>
+    public Func<DateTimeOffset> Clock { get; set; } = static () => DateTimeOffset.UtcNow;
+
+    /// <summary>Whether a scheduled check should run: one can, and none began within the hour.</summary>
+    public bool IsDue => CanCheck && (checkedAt is not { } at || Clock() - at >= Every);
 
     /// <summary>What the updater is doing, in the language in force; empty when there is nothing to say.</summary>
     public string Status => Phase switch
@@ -67,6 +70,7 @@ public sealed class UpdateFlow
     public async Task CheckAsync()
     {
         if (!CanCheck || source is null) return;
+        checkedAt = Clock();
         Set(UpdatePhase.Checking);
         try
         {
@@ -92,10 +96,6 @@ public sealed class UpdateFlow
             Log.Write("update: the check failed: " + failure.Message);
             dispatch(() => error = failure.Message);
             Set(UpdatePhase.Failed);
-        }
-        finally
-        {
-            checkedAt = DateTimeOffset.UtcNow;
         }
     }
 
