@@ -20,7 +20,6 @@ internal sealed class TourView : UserControl
 {
     private readonly Stopwatch clock = Stopwatch.StartNew();
     private readonly TourProgress progress;
-    private readonly TourModels models = TourModels.Read();
     private readonly TourBackdrop backdrop;
     private readonly Grid stageHost = new();
     private readonly Canvas layer = new() { IsHitTestVisible = false };
@@ -118,11 +117,13 @@ internal sealed class TourView : UserControl
     {
         var page = TourPages.At(progress.Step);
         stage = new TourStage(page, BotFace.ReduceMotion);
-        TourArt.Draw(stage, models);
+        // The models are read as the slide is drawn: the kernel's catalog comes after launch.
+        TourArt.Draw(stage, null);
         stageHost.Children.Clear();
         stageHost.Children.Add(stage);
         startedAt = clock.Elapsed.TotalSeconds;
         backdrop.SetAccent(TourDecor.Theme(TourPages.Accent(page)));
+        guide.Face.Gaze = TourPages.Gaze(page) is { } gaze ? new Point(gaze.X, gaze.Y) : null;
         bar.Show(progress.Step);
         back.IsEnabled = progress.Step > 0;
         next.Content = progress.IsLast ? Loc.L("开始使用", "Start") : Loc.L("下一步", "Next");
