@@ -266,7 +266,10 @@ public sealed class InputModel
     public static string? FileQuery(string text)
     {
         // This walks back to the last whitespace. "see @src/a" gives "src/a", and "hi @" gives "".
-        // Text ending in a space gives null, which closes the file menu.
+        // Text ending in a space gives null, which closes the file menu. A quoted mention, @"my docs/", is one
+        // word, spaces and all, and comes back with its quotes.
+        var quoted = text.EndsWith('"') ? text.LastIndexOf("@\"", StringComparison.Ordinal) : -1;
+        if (quoted >= 0 && text.IndexOf('"', quoted + 2) == text.Length - 1) return text[(quoted + 1)..];
         var left = text.Length;
         while (left > 0 && !char.IsWhiteSpace(text[left - 1])) left--;
         var word = text[left..];
@@ -336,7 +339,7 @@ public sealed class InputModel
                     line.Text.Replace('\n', ' '),
                     "")).Reverse()];
             case MenuKind.Files:
-                return [.. Files.Matches(FileQuery(Text) ?? "", 20).Select(path =>
+                return [.. Files.Matches((FileQuery(Text) ?? "").Trim('"'), 20).Select(path =>
                 {
                     var folder = path.EndsWith('/');
                     var trimmed = folder ? path[..^1] : path;

@@ -26,9 +26,7 @@ public sealed class ModelOption(string id, string name, string piId, string prov
             return level;
         }
         var lower = Think.Where(each => each < level).ToList();
-        // The search below uses enum order, so it assumes the supported levels are listed lowest
-        // first; with Medium asked and Low, High supported, Low comes back.
-        return lower.Count > 0 ? lower[^1] : Think.Count > 0 ? Think[0] : level;
+        return lower.Count > 0 ? lower.Max() : Think.Count > 0 ? Think[0] : level;
     }
 
     public JsonObject Spec() => new()

@@ -96,9 +96,10 @@ public static partial class Markdown
     }
 
     /// <summary>
-    /// "#x" without a space is not a heading; trailing '#'s and spaces are stripped from the title.
+    /// "#x" without a space is not a heading; a closing run of '#'s after a space, and trailing spaces, are stripped
+    /// from the title, so "# C#" keeps its '#'.
     /// </summary>
-    [GeneratedRegex(@"^#{1,6}\s+(.*?)\s*#*$")] private static partial Regex Heading();
+    [GeneratedRegex(@"^#{1,6}\s+(.*?)\s*(?:(?<=\s)#+)?\s*$")] private static partial Regex Heading();
     [GeneratedRegex(@"^(?:-{3,}|\*{3,}|_{3,})\s*$")] private static partial Regex Rule();
     [GeneratedRegex(@"^>\s?(.*)$")] private static partial Regex Quote();
     [GeneratedRegex(@"^([-*+])\s+(.*)$")] private static partial Regex Bullet();
