@@ -102,7 +102,7 @@ public sealed partial class TabState : ObservableObject, IDisposable
     { OnPropertyChanged(nameof(Model));  OnPropertyChanged(nameof(Think));
       OnPropertyChanged(nameof(Mode)); OnPropertyChanged(nameof(Folder));
       OnPropertyChanged(nameof(PlanFirst));
-      OnPropertyChanged(nameof(IsBusy)); OnPropertyChanged(nameof(Header));
+      OnPropertyChanged(nameof(IsBusy)); OnPropertyChanged(nameof(Header)); OnPropertyChanged(nameof(SpokenName));
       OnPropertyChanged(nameof(Setup)); OnPropertyChanged(nameof(FolderLabel)); }
 
     public void Stop()

@@ -139,7 +139,7 @@ internal sealed class BotMotor
                 if (pendingDoubleBlink)
                 {
                     pendingDoubleBlink = false;
-                    nextBlink = now + 0.1;
+                    nextBlink = now + Random(2.2, 5.5);
                 }
                 else
                 {

@@ -110,9 +110,10 @@ public sealed class NewTaskPage : UserControl
         DispatcherQueue.TryEnqueue(() =>
         {
             // Cleared before rebuilding, so a change raised during the rebuild queues a fresh one
-            // instead of being dropped.
+            // instead of being dropped. A page unloaded meanwhile is rebuilt when it loads again.
             rebuildQueued = false;
-            Rebuild();
+            if (IsLoaded)
+                Rebuild();
         });
     }
 

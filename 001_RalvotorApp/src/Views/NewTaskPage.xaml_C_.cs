@@ -41,6 +41,7 @@ namespace Ralvotor.App.Views {
         double margin, lastFrame = double.NegativeInfinity;
         bool ticking;
         bool halo;
+        bool still;
         Windows.UI.Color tint = ColorHelper.FromArgb(255, 122, 163, 247);
 
         static Action? motionChanged;
@@ -115,7 +116,10 @@ namespace Ralvotor.App.Views {
             set { halo = value; Lay(); }
         }
         /// <summary>Keeps the mascot from moving.</summary>
-        public bool Still { get; set; }
+        public bool Still {
+            get => still;
+            set { still = value; Redraw(); }
+        }
         bool HoldsStill => Still || ReduceMotion;
 
         static bool ReadReduceMotion() {

@@ -584,10 +584,7 @@ namespace Ralvotor.App.Views
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
             private void Update_QueuedNote(global::System.String obj, int phase)
             {
-                if (obj != null)
-                {
-                    Update_Ralvotor_App_Support_Ui_M_Lead_767193578(phase);
-                }
+                Update_Ralvotor_App_Support_Ui_M_Lead_767193578(phase);
             }
             /// <summary>
             /// Update_Ralvotor_App_Support_Ui_M_Lead_767193578

@@ -69,7 +69,8 @@ internal sealed class TourBackdrop : UserControl
         byte[] pixels,
         int width,
         int height,
-        double scale
+        double scale,
+        double seconds
     )? fresh;
     private int made;
     private int uploaded;
@@ -231,8 +232,8 @@ internal sealed class TourBackdrop : UserControl
     {
         // Nothing starts while a picture is being made or before the last one is uploaded, since
         // the two buffers take turns and a third picture would write over the one the screen still
-        // has to read. restUntil holds back the next start by as long as the last one took.
-        if (working || uploaded != made || canvas is null || XamlRoot is null || clock.Elapsed.TotalSeconds < restUntil)
+        // has to read. While moving, restUntil holds back the next start by as long as the last one took.
+        if (working || uploaded != made || canvas is null || XamlRoot is null || !reduced && clock.Elapsed.TotalSeconds < restUntil)
         {
             return;
         }
@@ -292,7 +293,7 @@ internal sealed class TourBackdrop : UserControl
                 // These are set on the dispatcher, the same thread Picture and Draw run on, so
                 // working, fresh and made are never changed from the worker.
                 working = false;
-                fresh = (pixels, width, height, scale);
+                fresh = (pixels, width, height, scale, seconds);
                 made++;
                 pictures++;
                 pictureTime += took;
@@ -365,10 +366,11 @@ internal sealed class TourBackdrop : UserControl
             );
 
             // At rest the field will not come back on its own, so a window whose size has
-            // changed since the last picture asks for a new one.
+            // changed since the last picture, or a picture of a moving moment, asks for a new one.
             if (reduced
                 && sender.XamlRoot is { } root
-                && (frame.width != (int)Math.Round(ActualWidth * root.RasterizationScale)
+                && (frame.seconds != Seconds
+                    || frame.width != (int)Math.Round(ActualWidth * root.RasterizationScale)
                     || frame.height != (int)Math.Round(ActualHeight * root.RasterizationScale)))
             {
                 // This is queued rather than called, so the new picture is not started from inside

@@ -14,6 +14,8 @@ static class SamplePlayer
     static MediaPlayer? player;
     // The thread this belongs to; the player reports from its own.
     static DispatcherQueue? dispatcher;
+    // The path of the sample the player has open.
+    static string? opened;
 
     /// The path of the sample being played, or null.
     public static string? Playing { get; private set; }
@@ -42,12 +44,14 @@ static class SamplePlayer
             player ??= Create();
             // One player is reused, so setting a new source replaces the sample that was playing.
             player.Source = MediaSource.CreateFromStorageFile(file);
+            opened = path;
             player.Play();
         }
         catch (Exception ex)
         {
             Log.Write($"transcript: could not play {path}: {ex.Message}");
-            Failed(path);
+            // A request that was stopped or replaced meanwhile is dropped, as above.
+            if (Playing == path) Failed(path);
         }
     }
 
@@ -61,9 +65,10 @@ static class SamplePlayer
         created.MediaFailed += (_, args) =>
         {
             Log.Write($"transcript: playing a sample failed: {args.Error} {args.ErrorMessage}");
-            // Hands off whatever is playing when the failure is handled, which may not be the
-            // sample that failed if another was toggled on in between.
-            dispatcher?.TryEnqueue(() => { if (Playing is { } p) Failed(p); });
+            // Hands off the sample that failed, if it is still the one playing; one toggled on in
+            // between is left to play.
+            var failed = opened;
+            dispatcher?.TryEnqueue(() => { if (failed is { } p && Playing == p) Failed(p); });
         };
         return created;
     }
