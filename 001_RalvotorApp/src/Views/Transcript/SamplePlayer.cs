@@ -43,8 +43,8 @@ static class SamplePlayer
             if (Playing != path) return;     // Someone stopped this one while the file was being found.
             player ??= Create();
             // One player is reused, so setting a new source replaces the sample that was playing.
-            player.Source = MediaSource.CreateFromStorageFile(file);
             opened = path;
+            player.Source = MediaSource.CreateFromStorageFile(file);
             player.Play();
         }
         catch (Exception ex)
