@@ -254,7 +254,7 @@ namespace Ralvotor.App.Views {
             var ds = args.DrawingSession;
             if (halo && w > 1 && h > 1) {
                 if (haloImage is null
-                    || haloFor != ((double)sender.ActualWidth, (double)sender.ActualHeight, tint)) {
+                    || haloFor != (sender.ActualWidth, sender.ActualHeight, tint)) {
                     haloImage?.Dispose();
                     haloImage = MakeHalo(sender, w, h);
                     haloFor = (sender.ActualWidth, sender.ActualHeight, tint);

@@ -13,8 +13,8 @@ namespace Ralvotor.App.Views;
 
 /// <summary>
 /// The line templates the transcript builds in code, and what their binders need beside the
-/// halves kept in TranscriptView.5 and TranscriptPage.obj.g: their fields, their connections and
-/// the setters they write through. Each element is connected to its binder by the ids the binders
+/// halves kept in TranscriptView.AskBindings and TranscriptView.UserReplyBindings: their fields,
+/// their connections and the setters they write through. Each element is connected to its binder by the ids the binders
 /// know, holds its binder, and is given its line once; the binders then follow the line.
 /// </summary>
 public sealed partial class TranscriptView

@@ -113,7 +113,7 @@ internal static class TourArt
         var card = stage.Add(TourDecor.Card(plan, new Thickness(16), 232, 10), 0, 0, 0);
         stage.Enter(card, -174, -6, -2, new Vector2(-90, 10), -6, 0.9, 0.08);
 
-        var steps2 = new[]
+        var actions = new[]
         {
             (L("读了 app.js", "Read app.js"), "", false),
             (L("写了 guestbook.html", "Wrote guestbook.html"), "", false),
@@ -121,7 +121,7 @@ internal static class TourArt
             (L("改了 app.js", "Edited app.js"), "", false),
             (L("运行了命令", "Ran a command"), "npm test", false),
         };
-        var reply = new Border
+        var prompt = new Border
         {
             Background = TourDecor.Paint("PromptBandColor"),
             CornerRadius = new CornerRadius(5),
@@ -130,13 +130,13 @@ internal static class TourArt
                 L("给这个网站加一个留言页", "Add a guestbook page to this site"),
                 13, "FgColor", 1, FontWeights.Medium), 13),
         };
-        var column = TourDecor.Column(9, reply);
+        var column = TourDecor.Column(9, prompt);
         column.HorizontalAlignment = HorizontalAlignment.Stretch;
-        // The reply is the first child of the column and enters at 0.3, before any step.
-        stage.Enter(reply, 0, 0, 0, new Vector2(0, 14), 0, 1, 0.3);
-        for (var index = 0; index < steps2.Length; index++)
+        // The prompt is the first child of the column and enters at 0.3, before any step.
+        stage.Enter(prompt, 0, 0, 0, new Vector2(0, 14), 0, 1, 0.3);
+        for (var index = 0; index < actions.Length; index++)
         {
-            var step = Step(steps2[index].Item1, steps2[index].Item2, steps2[index].Item3);
+            var step = Step(actions[index].Item1, actions[index].Item2, actions[index].Item3);
             step.Margin = new Thickness(10, 0, 10, 0);
             column.Children.Add(step);
             // Steps follow 0.18 apart from 0.55, so the last of five lands at 1.27 and the done
@@ -352,7 +352,7 @@ internal static class TourArt
             var animated = stage.Add(file, -filesWidth / 2 + item.Id * 124, 34, 0);
             // Each file enters from its own offset and spins in with four times its resting tilt,
             // e.g. the pdf starts at 20° and settles at 5°.
-            stage.Enter(animated, (double)item.Id * 124 - 186, 34, item.Turn, item.From,
+            stage.Enter(animated, item.Id * 124 - 186, 34, item.Turn, item.From,
                 item.Turn * 4, 0.7, 0.3 + item.Id * 0.12, new Spring(0.75, 0.35));
         }
         stage.MarkSpot(44, 44, 0, -64);

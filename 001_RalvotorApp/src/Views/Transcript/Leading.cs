@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace Ralvotor.App.Views.Transcript;
 
-/// The line a text block is set at, on top of its font's own (#225). WinUI has no such dial, so the
+/// The line a text block is set at, on top of its font's own. WinUI has no such dial, so the
 /// gap is asked for explicitly - 1.16 times the font size, rounded up, plus the extra - and a change
 /// of text size follows on its own: the spacing is computed from the size the text is actually laid
 /// out in.

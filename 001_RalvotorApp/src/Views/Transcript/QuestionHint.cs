@@ -58,17 +58,15 @@ public sealed class QuestionHint : UserControl
     void Update()
     {
         // Confirm, and any other kind, falls through to the Enter hint.
-        const string keysZh = "回车 = 可以", keysEn = "Enter = Yes";
-        var kind = Kind;
-        var keys = kind switch
+        var keys = Kind switch
         {
             QuestionHintKind.Choices => Loc.L("↑↓ 选择 · 回车确定 · Esc 取消", "↑↓ to choose · Enter to confirm · Esc to cancel"),
             QuestionHintKind.Typing => Loc.L("在下面输入后回车 · Esc 取消", "Type below, then press Enter · Esc to cancel"),
-            _ => Loc.L(keysZh, keysEn),
+            _ => Loc.L("回车 = 可以", "Enter = Yes"),
         };
         // An answered question, or anything that is not a Question, shows no countdown and stops
         // the timer.
-        var deadline = Question is Question { Answer: null } q0 ? q0.Deadline : null;
+        var deadline = Question is Question { Answer: null } open ? open.Deadline : null;
         text.Text = deadline is { } d ? keys + TranscriptText.Countdown(d, DateTimeOffset.Now) : keys;
 
         // While a deadline is open and the line is on screen, the count goes on once a second.

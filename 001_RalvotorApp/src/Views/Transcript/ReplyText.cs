@@ -143,7 +143,7 @@ public sealed class ReplyText : UserControl
     }
 
     // What prose is laid out in: selectable and wrapping, with 4 points on top of the line its
-    // glyphs make (the dial, #225).
+    // glyphs make (the dial).
     static TextBlock Prose()
     {
         var block = new TextBlock
