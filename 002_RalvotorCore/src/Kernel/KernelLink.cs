@@ -469,13 +469,13 @@ public sealed partial class KernelLink : ObservableObject, IDisposable
 
 	public void Rename(TaskItem task, string name)
 	{
-		var name2 = name.Trim();
+		var trimmed = name.Trim();
 		// A blank or all-space name leaves the title unchanged and sends nothing.
-		if (name2.Length == 0)
+		if (trimmed.Length == 0)
 			return;
-		task.Title = name2;
+		task.Title = trimmed;
 		var parameters = Of(task);
-		parameters["name"] = name2;
+		parameters["name"] = trimmed;
 		Process.Request("task.rename", parameters, null);
 	}
 

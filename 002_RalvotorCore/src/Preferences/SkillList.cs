@@ -162,11 +162,11 @@ public static class SkillList
             // A non-string argument is shown as its JSON text, and a JSON null as "null".
             if (server["args"] is JsonArray args) detail.AddRange(args.Select(arg => arg is JsonValue v && v.TryGetValue(out string? text) ? text : arg?.ToJsonString() ?? "null"));
             // A url, when present, is shown instead of the command line.
-            string text2 = server["url"] is JsonValue url && url.TryGetValue(out string? endpoint) ? endpoint : string.Join(" ", detail);
+            string shown = server["url"] is JsonValue url && url.TryGetValue(out string? endpoint) ? endpoint : string.Join(" ", detail);
             // Absent or non-boolean "enabled" counts as on; only an explicit false turns a server
             // off.
             bool enabled = server["enabled"] is not JsonValue flag || !flag.TryGetValue(out bool on) || on;
-            result.Add(new McpServer(name, text2, enabled));
+            result.Add(new McpServer(name, shown, enabled));
         }
         result.Sort((a, b) => NaturalOrder.Compare(a.Name, b.Name));
         return result;

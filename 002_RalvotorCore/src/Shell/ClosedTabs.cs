@@ -2,7 +2,7 @@ using Ralvotor.Core.Model;
 
 namespace Ralvotor.Core.Shell;
 
-/// <summary>The closed-tab stack (#64): every close keeps the tab's run by id, Home never. A run closed again
+/// <summary>The closed-tab stack: every close keeps the tab's run by id, Home never. A run closed again
 /// moves to the top. Bounded, so a long session's closes don't keep growing: past the capacity the oldest
 /// close is dropped.</summary>
 public sealed class ClosedTabs
@@ -28,7 +28,7 @@ public sealed class ClosedTabs
     }
 
     /// <summary>The id last closed that <paramref name="usable"/> still takes, for the caller to turn into a tab —
-    /// ids it refuses are dropped on the way (#364) — or null once the stack has run out.</summary>
+    /// ids it refuses are dropped on the way — or null once the stack has run out.</summary>
     public string? Pop(Func<string, bool> usable)
     {
         while (ids.Count > 0)

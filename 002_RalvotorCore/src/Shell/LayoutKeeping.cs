@@ -1,6 +1,6 @@
 namespace Ralvotor.Core.Shell;
 
-/// <summary>Whether the layout may be saved back (#122/#123). Nothing is kept until a launch declares how many
+/// <summary>Whether the layout may be saved back. Nothing is kept until a launch declares how many
 /// windows it restores; each of them then counts itself settled as it comes up, and once none is left to come
 /// up — or the wait is ended — the open set may be kept. Windows still coming up never save: their layout is
 /// the defaults a launch passes through, not one anyone left.</summary>

@@ -4,22 +4,22 @@ using System.Text.Json.Nodes;
 namespace Ralvotor.Core.Shell;
 
 /// <summary>A window in the saved set — the tabs it carried, by id where a tab was a kept run and null where it
-/// was Home, the one that was up, and the frame it sat at (#34).</summary>
+/// was Home, the one that was up, and the frame it sat at.</summary>
 public sealed record SavedWindow(IReadOnlyList<string?> Tabs, int Selected, SavedFrame? Frame);
 
 /// <summary>A window brought back from the setting: its tabs resolved back to live ones, the one that was up,
 /// and its frame.</summary>
 public sealed record WindowToOpen(IReadOnlyList<TaskItem?> Tabs, int Selected, SavedFrame? Frame);
 
-/// <summary>The windows open when Ralvotor last quit, kept so the next launch opens them again (#29) — their tabs,
-/// each window's own frame with them (#34), at the size and place they were left.</summary>
+/// <summary>The windows open when Ralvotor last quit, kept so the next launch opens them again — their tabs,
+/// each window's own frame with them, at the size and place they were left.</summary>
 public static class OpenTabs
 {
     /// <summary>The key under <c>ui.*</c> that keeps them.</summary>
     public const string SettingKey = "openTabs";
 
     /// <summary>The whole set as the setting's value: an array of windows, each its <c>tabs</c> (an array of run
-    /// ids or nulls), its <c>selected</c> tab and its <c>frame</c> (#34). Every window is saved, so
+    /// ids or nulls), its <c>selected</c> tab and its <c>frame</c>. Every window is saved, so
     /// quitting with three open loses none of them.</summary>
     public static JsonArray ToJson(IEnumerable<SavedWindow> windows) =>
         new(windows.Select(window => new JsonObject
@@ -59,7 +59,7 @@ public static class OpenTabs
         return kept;
     }
 
-    /// <summary>The size and place the first window of the set was left at, null when the set holds none (#34) —
+    /// <summary>The size and place the first window of the set was left at, null when the set holds none —
     /// the one to apply to the window Ralvotor opens first.</summary>
     public static SavedFrame? FrontFrame(JsonNode? node) => From(node).FirstOrDefault()?.Frame;
 
@@ -84,7 +84,7 @@ public static class OpenTabs
                 {
                     var found = find(id);
                     // A double within or across the windows shows once: the window that claims a run first
-                    // keeps it (#53).
+                    // keeps it.
                     if (found is null || !seen.Add(id) || kept.Any(other => other.Tabs.Contains(found))) continue;
                     tab = found;
                 }

@@ -4,7 +4,7 @@ using Ralvotor.Core.Model;
 
 namespace Ralvotor.Core.Shell;
 
-/// <summary>One <c>runtime_status</c> message — where getting Codex ready is (#59).</summary>
+/// <summary>One <c>runtime_status</c> message — where getting Codex ready is.</summary>
 public sealed partial class RuntimeStatus : ObservableObject
 {
     /// <summary>
@@ -19,7 +19,7 @@ public sealed partial class RuntimeStatus : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Notice), nameof(IsFailed), nameof(IsFetching))]
     public partial RuntimeState State { get; set; }
 
-    /// <summary>The fetch's 0..100 share where it knows one (#326).</summary>
+    /// <summary>The fetch's 0..100 share where it knows one.</summary>
     [ObservableProperty]
     public partial double? Percent { get; set; }
 
@@ -33,16 +33,16 @@ public sealed partial class RuntimeStatus : ObservableObject
     /// <summary>Getting Codex has failed.</summary>
     public bool IsFailed => State == RuntimeState.Failed;
 
-    /// <summary>A bootstrap fetch that is still under way (#57).</summary>
+    /// <summary>A bootstrap fetch that is still under way.</summary>
     public bool IsFetching => State is RuntimeState.Fetching or RuntimeState.RetryingWithBash;
 
     /// <summary>What the shell puts on the screen for the runtime — the app's own words while it's fetching or
-    /// has failed, nothing otherwise or when there are no words (#65).</summary>
+    /// has failed, nothing otherwise or when there are no words.</summary>
     public string? Notice => State is RuntimeState.Fetching or RuntimeState.RetryingWithBash or RuntimeState.Failed
         && Text.Length > 0 ? Text : null;
 
     /// <summary>Codex getting ready, taken off a `runtime_status` message by the server's own state codes, in its
-    /// own words (#59). A state code the app doesn't know leaves the state as it was.</summary>
+    /// own words. A state code the app doesn't know leaves the state as it was.</summary>
     internal void Take(JsonElement value)
     {
         // An unknown or missing state code keeps the current State, while every other field is

@@ -24,7 +24,7 @@ public static class TabKeys
     public static double TextSize(double current, int step, double smallest, double largest, double standard) =>
         step == 0 ? standard : Math.Clamp(Math.Round(current) + Math.Sign(step), smallest, largest);
 
-    /// <summary>A tab's window title — "{tab title} - Ralvotor" once the tab has a task (#254), bare
+    /// <summary>A tab's window title — "{tab title} - Ralvotor" once the tab has a task, bare
     /// "Ralvotor" while it stands empty.</summary>
     public static string WindowTitle(string tabTitle, bool hasTask) => hasTask ? $"{tabTitle} - Ralvotor" : "Ralvotor";
 }

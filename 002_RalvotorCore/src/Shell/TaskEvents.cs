@@ -3,12 +3,12 @@ using Ralvotor.Core.Model;
 namespace Ralvotor.Core.Shell;
 
 /// <summary>The two events said aloud — a task finished, or is waiting for the user to confirm — worked out
-/// from how a task's state moved (#234).</summary>
+/// from how a task's state moved.</summary>
 public static class TaskEvents
 {
     /// <summary>What the move from <paramref name="before"/> to <paramref name="now"/> says a task did: a running
     /// or waiting task going idle or done has finished; a task that starts waiting is waiting; an idle or done
-    /// task running again has started; every other move says nothing (#332).</summary>
+    /// task running again has started; every other move says nothing.</summary>
     public static TaskEvent Between(TaskState before, TaskState now) =>
         (before, now) switch
         {
@@ -18,7 +18,7 @@ public static class TaskEvents
             _ => TaskEvent.None
         };
 
-    /// <summary>The words an event takes — in the interface language, the task named (#234); nothing for
+    /// <summary>The words an event takes — in the interface language, the task named; nothing for
     /// any other event.</summary>
     public static string? Spoken(TaskEvent happened, string task) => happened switch
     {

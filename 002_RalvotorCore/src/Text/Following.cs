@@ -92,11 +92,11 @@ public sealed class Following
         }
 
         // A scroll spans several events, so the verdict covers the motion between them.
-        bool theReader = scrolling || ReaderIsActing(now);
+        bool byReader = scrolling || ReaderIsActing(now);
         // Every settled event ends the scroll in flight, whoever caused it.
         scrolling = false;
 
-        if (theReader)
+        if (byReader)
         {
             // With scrollable 500 and Slack 40, an offset of 460 or more keeps following; 459 lets
             // go.

@@ -571,15 +571,15 @@ internal static partial class InlineMarkdown
                 continue;
             }
 
-            var open2 = list[opener];
+            var opening = list[opener];
             const int cap = 2;
             // Two characters are taken whenever both runs hold two or more, so `***a***` becomes
             // bold inside italic; one is taken only when either side has a single character left.
             // A tilde pair always uses both of its characters.
-            var used = close.Char == '~' ? 2 : open2.Count >= 2 && close.Count >= 2 ? cap : 1;
+            var used = close.Char == '~' ? 2 : opening.Count >= 2 && close.Count >= 2 ? cap : 1;
             var kind = close.Char == '~' ? Kind.Strike : used == cap ? Kind.Bold : Kind.Italic;
 
-            open2.Count -= used;
+            opening.Count -= used;
             close.Count -= used;
 
             // Everything between the pair, including delimiters that never matched, becomes the
@@ -593,7 +593,7 @@ internal static partial class InlineMarkdown
             // closer that still has characters left is looked at again from the same spot.
             position = opener + 2;
 
-            if (open2.Count == 0)
+            if (opening.Count == 0)
             {
                 list.RemoveAt(opener);
                 position--;
