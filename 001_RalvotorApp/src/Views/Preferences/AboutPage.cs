@@ -81,22 +81,22 @@ sealed class AboutPage : SettingsPage
         var face = new BotFace { Width = 44, Height = 44, Bob = 0.03, Fps = 30 };
         var name = Form.Text("Ralvotor", 2, "FgBrush");
         name.FontWeight = FontWeights.SemiBold;
-        var ver = Form.Text(Loc.L("版本 " + App.Version, "Version " + App.Version), 0, "DimBrush");
-        AutomationProperties.SetAutomationId(ver, "AboutVersion");
+        var version = Form.Text(Loc.L("版本 " + App.Version, "Version " + App.Version), 0, "DimBrush");
+        AutomationProperties.SetAutomationId(version, "AboutVersion");
         var t = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center,
-            Children = { name, ver } };
+            Children = { name, version } };
         var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14,
             Children = { face, t } };
 
-        var u = Updater.Shared;
-        var update = u.Flow;
+        var updater = Updater.Shared;
+        var update = updater.Flow;
         // Records the state this layout was built for; FlowChanged compares against it to decide
         // between an in-place update and a rebuild.
         shownUpdate = (update.Phase, update.CanCheck, update.CanRestart);
-        var check = Form.Button(Loc.L("检查更新", "Check for updates"), u.CheckNow,
+        var check = Form.Button(Loc.L("检查更新", "Check for updates"), updater.CheckNow,
             "CheckForUpdates", update.CanCheck);
         var restart = update.CanRestart
-            ? Form.Button(Loc.L("重新启动并更新", "Restart and update"), u.RestartToUpdate,
+            ? Form.Button(Loc.L("重新启动并更新", "Restart and update"), updater.RestartToUpdate,
                 "RestartToUpdate")
             : null;
         var actions = Form.Row(Loc.L("更新", "Updates"),
@@ -151,12 +151,12 @@ sealed class AboutPage : SettingsPage
 
     static HyperlinkButton Link(string text, string url, string id)
     {
-        var l = new HyperlinkButton { Content = text, NavigateUri = new Uri(url),
+        var link = new HyperlinkButton { Content = text, NavigateUri = new Uri(url),
             Padding = new Thickness(0) };
         // Zero offset keeps the link text at the base size instead of the scaled settings text.
-        TextSize.SetOffset(l, 0);
-        AutomationProperties.SetAutomationId(l, id);
-        return l;
+        TextSize.SetOffset(link, 0);
+        AutomationProperties.SetAutomationId(link, id);
+        return link;
     }
 
     static void OpenNotices()
